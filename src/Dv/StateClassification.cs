@@ -1,0 +1,31 @@
+using KSA;
+
+namespace DeltaVMap.Dv;
+
+/// <summary>The elliptic/hyperbolic verdicts a craft can be in.</summary>
+internal enum StateKind
+{
+    Elliptic,
+    Hyperbolic,
+    Open
+}
+
+/// <summary>
+///     The classification a propagated leg is printed with.
+/// </summary>
+internal readonly struct ClassifiedState
+{
+    /// <summary>
+    /// Callers passing only kind and radius never mark an open cruise.
+    /// </summary>
+    public ClassifiedState(StateKind kind, double radius, bool isOpenCruise = false)
+    {
+        Kind = kind;
+        Radius = radius;
+        IsOpenCruise = isOpenCruise;
+    }
+
+    public readonly StateKind Kind;
+    public readonly double Radius;
+    public readonly bool IsOpenCruise;
+}

@@ -1,0 +1,247 @@
+/*
+ * Converts mission data into the map planner's route goal and back into mission writes.
+ * DefaultRoute reads a snapshot and prefers its step goal, through GoalOf, over the plain
+ * destination fields. IsMissionRoute tells whether a planned route matches that goal, while KeyOf
+ * and ShouldApply decide from snapshot identities when the selection should follow the mission.
+ * PlanFor and StopFor build the MissionWrite for a chosen target, using ArrivalOf to map route
+ * ends back to arrivals.
+ */
+using System;
+
+namespace DeltaVMap.Mission;
+
+internal static class MissionRoutes
+{
+    /// <summary>
+    /// Bounds that PlanFor clamps a chosen interstellar cruise speed into.
+    /// </summary>
+    public const double MinCruiseSpeedC = 0.001;
+    public const double MaxCruiseSpeedC = 0.8999999999999999d;
+
+    public static MissionRouteGoal? DefaultRoute(MissionSnapshot? mission, string homeBodyId)
+    {
+        if (mission is not { } goal)
+        {
+            return null;
+        }
+
+        // A worked ride speaks for the whole plan, built-in and edited alike: the game's own
+        // epoch planning writes its own decisions into this table when an edit is placed.
+        if (goal.Steps is { } steps)
+        {
+            // A step goal returns whatever GoalOf gives, null included, so the Custom, Star and
+            // Completed checks below never apply to it.
+            return GoalOf(steps);
+        }
+
+        if (goal.Custom || goal.Destination == MissionGoal.Star || goal.Completed)
+        {
+            return null;
+        }
+
+        if (goal.Arrived
+            && goal.Return)
+        {
+            // An arrived return mission heads home: an empty return body falls back to homeBodyId,
+            // and with both empty there is no goal.
+            string bodyId = string.IsNullOrEmpty(goal.ReturnBodyId) ? homeBodyId : goal.ReturnBodyId;
+
+            return string.IsNullOrEmpty(bodyId)
+                ? null
+                : new MissionRouteGoal(bodyId, RouteEnd.Orbit, false, true);
+        }
+
+        if (goal.Destination == MissionGoal.LowOrbit)
+        {
+            // Uses the same fallback as the return case, but keeps the mission's Return flag and
+            // leaves the last argument false.
+            string bodyId = string.IsNullOrEmpty(goal.LowOrbitBodyId) ? homeBodyId : goal.LowOrbitBodyId;
+
+            return string.IsNullOrEmpty(bodyId)
+                ? null
+                : new MissionRouteGoal(bodyId, RouteEnd.Orbit, goal.Return, false);
+        }
+
+        if (string.IsNullOrEmpty(goal.BodyId))
+        {
+            return null;
+        }
+
+        // Land maps to Surface and Flyby to Flyby, and every other arrival becomes Orbit, the
+        // reverse of ArrivalOf.
+        var end = goal.Arrival switch
+        {
+            RouteArrival.Land => RouteEnd.Surface,
+            RouteArrival.Flyby => RouteEnd.Flyby,
+            _ => RouteEnd.Orbit,
+        };
+
+        return new MissionRouteGoal(goal.BodyId, end, goal.Return, false);
+    }
+
+    /// <summary>
+    /// The current mission goal as the planner's own goal, read straight from a ride table
+    /// row: home and low-orbit rows are way-home plans at any body, an arrival or stop row
+    /// aims at its body ending where its arrivals end. Null when the ride has no current goal.
+    /// </summary>
+    public static MissionRouteGoal? GoalOf(in MissionStepGoal steps)
+    {
+        if (string.IsNullOrEmpty(steps.BodyId))
+        {
+            return null;
+        }
+
+        // Only WayHome sets the last argument to true; Completed and any other kind give null.
+        return steps.Kind switch
+        {
+            StepGoalKind.Stop => new MissionRouteGoal(steps.BodyId, steps.End, steps.Return, false),
+            StepGoalKind.WayHome => new MissionRouteGoal(steps.BodyId, RouteEnd.Orbit, false, true),
+            StepGoalKind.LowOrbit => new MissionRouteGoal(steps.BodyId, RouteEnd.Orbit, steps.Return, false),
+            _ => null,
+        };
+    }
+
+    public static RouteArrival ArrivalOf(RouteEnd end) => end switch
+    {
+        RouteEnd.Surface => RouteArrival.Land,
+        RouteEnd.Flyby => RouteArrival.Flyby,
+        _ => RouteArrival.Orbit,
+    };
+
+    public static bool IsMissionRoute(
+        MissionRouteGoal? goal,
+        RouteEnd? goalEndOnMap,
+        string targetBodyId,
+        RouteEnd end,
+        bool returnTrip)
+    {
+        if (goal is not { } mission)
+        {
+            return false;
+        }
+
+        // goalEndOnMap, when given, replaces the goal's own end. Example: goal Mars Surface with
+        // no return and the map showing Orbit: a Mars Orbit route with returnTrip false matches,
+        // and a Mars Surface route does not.
+        return string.Equals(mission.BodyId, targetBodyId, StringComparison.Ordinal)
+            && mission.Return == returnTrip
+            && end == (goalEndOnMap ?? mission.End);
+    }
+
+    public static MissionKey KeyOf(object tree, MissionSnapshot? mission)
+    {
+        if (mission is not { } goal)
+        {
+            // No mission keys as Star with an empty body and all flags false, and null ids become
+            // empty strings, so null and empty compare equal.
+            return new MissionKey(tree, MissionGoal.Star, "", RouteArrival.Orbit, false, false, false, false);
+        }
+
+        return new MissionKey(tree, goal.Destination, goal.BodyId ?? "",
+            goal.Arrival, goal.Return, goal.Custom,
+            goal.Arrived, goal.Completed, goal.ReturnBodyId ?? "", goal.LowOrbitBodyId ?? "", goal.StepsHash, goal.DoneSteps, goal.Edited);
+    }
+
+    /// <summary>
+    /// Whether the last reconcile should write its selection: a completed mission cannot take
+    /// another goal (the life support keeps an open choice from an earlier one on screen), nothing
+    /// yet selected opens with the mission, and once an identity change is settled, do not
+    /// overwrite another tab's selection.
+    /// </summary>
+    public static bool ShouldApply(
+        MissionKey? previous,
+        MissionKey current,
+        bool opening,
+        bool hasSelection,
+        bool selectionFromMission,
+        bool lifeSupport)
+    {
+        // Acting on a mission belongs to life support alone: a ride the opened tab never
+        // received would otherwise drive writes as a mouse ride belongs to its tab.
+        if (!lifeSupport)
+        {
+            return false;
+        }
+
+        if (current.Completed)
+        {
+            // A completed mission only moves a selection that came from the mission itself.
+            return hasSelection && selectionFromMission;
+        }
+
+        if (opening && !hasSelection)
+        {
+            return true;
+        }
+
+        if (previous is not { } before)
+        {
+            return false;
+        }
+
+        // A settled change (the next goal, a new mission at the same gate) moves
+        // the selection, but only while it still shows a mission plan. The epoch
+        // counter counts misses too, so a finished ride the tab has not noticed
+        // reads as settled-different next to the current one: without the shown
+        // plan, that settles as the later ride's answer and overwrites the tab's
+        // own search.
+        bool sameMission = before.Tree == current.Tree;
+        // StepsHash counts only when both keys have one, so a table appearing or vanishing is not
+        // a goal change; ReturnBodyId, LowOrbitBodyId and Edited play no part here.
+        bool goalChanged =
+            before.Destination != current.Destination || !string.Equals(before.BodyId, current.BodyId, StringComparison.Ordinal)
+            || before.Arrival != current.Arrival || before.Return != current.Return
+            || before.Custom != current.Custom
+            || before.StepsHash is int was && current.StepsHash is int now && was != now;
+
+        // Example: same tree, DoneSteps going from 2 to 3 with the goal unchanged, and a selection
+        // the player made: the progress change alone is not applied, whereas with no selection or
+        // a mission-made one it is.
+        return (sameMission && goalChanged) || ((!sameMission
+            || before.Arrived != current.Arrived
+            || before.DoneSteps != current.DoneSteps
+            || before.Completed != current.Completed)
+            && (!hasSelection || selectionFromMission));
+    }
+
+    /// <summary>
+    /// The mission write a Plan for Selection must make for its target, with a start already in
+    /// hand: departing the mission's start body decodes as a way home with the return switch
+    /// off, the game's own nowhere-to-go plan. Everything else keeps the last selected
+    /// arrival and return trip, with interstellar cruise applied only when it was chosen.
+    /// </summary>
+    public static MissionWrite PlanFor(
+        string targetBodyId,
+        string startBodyId,
+        string homeBodyId,
+        RouteEnd end,
+        bool returnTrip,
+        bool interstellar,
+        double cruiseSpeedC)
+    {
+        // The non-empty start check keeps an empty target and empty start from ever matching here.
+        if (!string.IsNullOrEmpty(startBodyId)
+            && string.Equals(targetBodyId, startBodyId, StringComparison.Ordinal)
+            && string.Equals(targetBodyId, homeBodyId, StringComparison.Ordinal))
+        {
+            return new MissionWrite(MissionGoal.WayHome, "", RouteArrival.Orbit, returnTrip, null);
+        }
+
+        // Example: interstellar with 1.5 clamps to MaxCruiseSpeedC and 0 to MinCruiseSpeedC; NaN,
+        // or a plan that is not interstellar, writes no cruise speed.
+        double? cruise = interstellar && !double.IsNaN(cruiseSpeedC)
+            ? Math.Clamp(cruiseSpeedC, MinCruiseSpeedC, MaxCruiseSpeedC)
+            : null;
+
+        return new MissionWrite(MissionGoal.Body, targetBodyId, ArrivalOf(end), returnTrip, cruise);
+    }
+
+    /// <summary>
+    /// The mission write for a stop at the target body, ending the way the given leg ends,
+    /// with no return trip and no cruise speed.
+    /// </summary>
+    public static MissionWrite StopFor(string targetBodyId, RouteEnd end)
+    {
+        return new MissionWrite(MissionGoal.Body, targetBodyId, ArrivalOf(end), false, null);
+    }
+}

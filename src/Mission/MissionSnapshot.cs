@@ -1,0 +1,31 @@
+namespace DeltaVMap.Mission;
+
+using KSA;
+using Brutal.Numerics;
+using DeltaVMap.Ui;
+
+/// <summary>
+/// State of the mission selection and its progress, as read by the plan page.
+/// </summary>
+internal readonly record struct MissionSnapshot(
+    MissionGoal Destination,
+    string? BodyId,
+    RouteArrival Arrival,
+    bool Return,
+    double CruiseSpeedC,
+    bool Custom,
+    bool Arrived,
+    bool Returned = false,
+    string? ReturnBodyId = null,
+    string? LowOrbitBodyId = null,
+    bool Edited = false,
+    MissionStepGoal? Steps = null,
+    int? StepsHash = null,
+    int DoneSteps = 0)
+{
+    /// <summary>Whether the run reached its end: the step goal's completed state when
+    /// steps are set, otherwise the return leg of a body mission.</summary>
+    public bool Completed => Steps is { } steps
+        ? steps.Kind == StepGoalKind.Completed
+        : (Destination == MissionGoal.Body && !Custom && Return && Returned);
+}

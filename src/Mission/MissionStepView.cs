@@ -1,0 +1,10 @@
+namespace DeltaVMap.Mission;
+
+using KSA;
+using Brutal.Numerics;
+using DeltaVMap.Ui;
+
+/// <summary>
+/// A single mission step as shown on the plan page.
+/// </summary>
+internal readonly record struct MissionStepView(MissionStepKind Kind, string? BodyId, bool Done);

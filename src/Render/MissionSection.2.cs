@@ -1,0 +1,695 @@
+using System;
+using System.Collections.Generic;
+using DeltaVMap.Core;
+using DeltaVMap.Mission;
+using DeltaVMap.Route;
+using Brutal.ImGuiApi;
+using KSA;
+
+namespace DeltaVMap.Render;
+
+/// <summary>
+/// The MISSION block of the route panel, between the route readout and the
+/// FLY TO button: the read of the vessel's mission, one control to make the
+/// route into it, and the not-written values.
+/// </summary>
+internal sealed class MissionSection
+{
+    // The stay is edited in days of exactly 24 hours.
+    private const double SecondsPerDay = 86400d;
+
+    // The step the cruise is rounded to for the timing key.
+    private const double CruiseKeyStep = 1e-06;
+
+    // The relative difference at which two cruise speeds still match.
+    private const double CruiseMatchTolerance = 1e-06;
+
+    private const string MissionRouteTooltip =
+        "Select the route of this vessel's mission: its destination, "
+        + "its arrival and its trip.";
+
+    private const string ReturnTooltip =
+        "Counts the trip home in the mission time. "
+        + "The delta-v of an interstellar route stays one way.";
+
+    private const string StayTooltip =
+        "How long the vessel stays at the destination. "
+        + "A return waits at least for the next return window.";
+
+    private const string SuppliesTooltip =
+        "Air, water, food and CO2 scrubbers aboard now against the whole "
+        + "mission time of this route from where the vessel is now, out, "
+        + "stay and back, for the crew planned on each leg (the crew plan "
+        + "of the vehicle editor, else the kittens seated). It uses the "
+        + "stock life support forecast. The stock windows time a mission "
+        + "in flight from its launch at the home body, so their figures can "
+        + "differ.";
+
+    private const string ProbeTooltip =
+        "A snapshot of the power balance now: the charge stored aboard over "
+        + "the draw minus the supply. Sunlight, attitude and the loads "
+        + "switched on change it. Every battery aboard counts.";
+
+    private const string WriteTooltipBase =
+        "Write this route into the vessel's mission: destination, arrival, "
+        + "trip and stay, and the cruise speed of an interstellar route. With "
+        + "the Life Support rule on, life support, the launch check and the "
+        + "stock Transfer Planner plan with it.";
+
+    private const string WriteTooltipEditor = " It is one undo step.";
+
+    private const string WriteTooltipFlight =
+        " In flight it replaces all of these at once, while the stock UPDATE "
+        + "MISSION button changes only the destination. It also clears the "
+        + "arrival the mission has recorded; stock records it again at once "
+        + "if the vessel is already there.";
+
+    private const string WriteTooltipHome =
+        " The home body is the stock LOW ORBIT mission.";
+
+    // Indexed by the editor (2) and the home body (1).
+    private static readonly string[] WriteTooltips =
+    {
+        WriteTooltipBase + WriteTooltipFlight,
+        WriteTooltipBase + WriteTooltipFlight + WriteTooltipHome,
+        WriteTooltipBase + WriteTooltipEditor,
+        WriteTooltipBase + WriteTooltipEditor + WriteTooltipHome
+    };
+
+    // Shown when the cruise is below the slowest one a mission plans.
+    private static readonly string SlowCruiseText = FormattableString.Invariant(
+        $"MISSION TIME AT {0.001} C, THE SLOWEST CRUISE A STOCK MISSION PLANS");
+
+    private RouteOptions? _options;
+    private RouteSummary? _summary;
+    private MissionContext _context;
+
+    // Whether a route is shown.
+    private bool _shown;
+    private bool _interstellar;
+    private bool _inTransit;
+    private RouteEnd _end;
+
+    /// <summary>
+    /// NaN means no interstellar cruise; it stays NaN when no leg is given.
+    /// </summary>
+    private double _cruiseC = double.NaN;
+    private double _staySeconds = SecondsPerDay;
+
+    // Seeds _staySeconds until it is edited, for each vessel afresh.
+    private StaySeed? _staySeed;
+
+    // The inputs the times were last computed for.
+    private TimingKey? _timingKey;
+    private MissionTimes _times = MissionTimes.Unknown;
+    private readonly List<MissionRow> _rows = [];
+
+    // The line below the readout and the key it was built for.
+    private FooterKind _footerKind;
+    private FooterKey? _footerKey;
+    private string _footerText = "";
+    private MissionTone _footerTone;
+
+    // The MISSION ROUTE button was pressed this frame.
+    public bool MissionRouteRequested { get; private set; }
+
+    // The return trip box was checked or unchecked.
+    public bool OptionsChanged { get; private set; }
+
+    // The line above the readout, rebuilt only when its key changes.
+    private MissionLineKey? _missionLineKey;
+    private (string Name, bool KnownBody)? _noteKey;
+    private string _missionLine = "";
+    private string _noteText = "";
+
+    // A write the button asked for, carried out by WriteRequestedMission.
+    private (MissionHost Host, MissionWrite Plan)? _writeRequest;
+
+    public bool HasTiming => _shown && _times.Status != MissionTimesStatus.Unknown;
+
+    // One line below the readout.
+    public bool HasFooterLine => _shown && _footerKind != FooterKind.None;
+
+    // A route is shown, and it is the vessel's mission.
+    public bool IsMissionRoute { get; private set; }
+
+    /// <summary>
+    /// Clears the stay seed but not the stay itself; the next Update reseeds it.
+    /// </summary>
+    public void Reset()
+    {
+        _options = null;
+        _context = default;
+        _staySeed = null;
+        _timingKey = null;
+        _times = MissionTimes.Unknown;
+        _rows.Clear();
+        _missionLineKey = null;
+        _noteKey = null;
+        MissionRouteRequested = false;
+        _writeRequest = null;
+        OptionsChanged = false;
+        ClearRoute();
+    }
+
+    // Carries out a write the button asked for, once.
+    public bool WriteRequestedMission()
+    {
+        if (_writeRequest is not var (host, plan))
+        {
+            return false;
+        }
+
+        // Cleared before the write runs, so a write that throws is not tried again on the next
+        // call.
+        _writeRequest = null;
+        return MissionWriter.Write(host, plan);
+    }
+
+    public void Update(
+        RouteSummary? summary,
+        RouteOptions? options,
+        InterstellarSection? leg,
+        in MissionContext context)
+    {
+        // These clear every frame, so a request made while drawing must be taken between the draw
+        // and the next Update, or it is lost.
+        MissionRouteRequested = false;
+        _writeRequest = null;
+        OptionsChanged = false;
+        _options = options;
+        _context = context;
+
+        try
+        {
+            // Runs before the empty check, so a change of vessel reseeds the stay even while no
+            // route is shown.
+            SeedStay(context);
+
+            if (summary is null || summary.IsEmpty)
+            {
+                ClearRoute();
+                return;
+            }
+
+            // A non-empty summary is expected to come with options; a null one throws when read,
+            // and the catch below clears the route.
+            UpdateRoute(summary, options!, leg, context);
+        }
+        catch (Exception exception)
+        {
+            // Any failure hides the section for this frame instead of showing part of a route; the
+            // warning is logged once per key.
+            LogHelper.WarnOnce("mission-panel", $"[DvMap] Mission panel update failed: {exception}");
+            ClearRoute();
+        }
+    }
+
+    private void UpdateRoute(
+        RouteSummary summary,
+        RouteOptions options,
+        InterstellarSection? leg,
+        in MissionContext context)
+    {
+        _summary = summary;
+        _shown = true;
+        _interstellar = summary.Interstellar is not null;
+        // A null interstellar part reads as not in transit.
+        _inTransit = summary.Interstellar?.InTransit == true;
+        _end = MissionRouteResolver.EndOf(summary.Target.Kind);
+        // The cruise speed over the speed of light in m/s.
+        _cruiseC = _interstellar && leg is not null
+            ? leg.CurrentCruiseSpeed / 299792458d
+            : double.NaN;
+
+        bool isHome = context.Goal?.WayHome == true;
+        // The route counts as the mission only when its body, end and return box match the goal
+        // and the cruise matches too.
+        IsMissionRoute = MissionRoutes.IsMissionRoute(
+            context.Goal, context.GoalEndOnMap, summary.Target.Body.Id,
+            _end, options.ShowReturnTrip)
+            && CruiseMatches(context.Mission);
+
+        // The edits the timing reads, which is the write it would make, so a
+        // turned return box shows at once rather than one frame late. A route
+        // already on the mission reads it off the mission: the route is a
+        // view of it then. The way home has no stay.
+        RouteArrival arrival = MissionRoutes.ArrivalOf(_end);
+        double stay = _staySeconds;
+        if (IsMissionRoute && isHome)
+        {
+            // The way home is written with no stay, so a stay left from an edit must not count
+            // here.
+            stay = 0d;
+        }
+        else if (IsMissionRoute && context.Mission is { } mission)
+        {
+            // The mission's own arrival and stay win over the edits, since the edits are not what
+            // it stores.
+            arrival = mission.Arrival;
+            stay = mission.StaySeconds;
+        }
+
+        // Rounded so that a tiny drift in the leg's speed does not rerun the timing each frame:
+        // 0.12345678 c keys as 0.123457. NaN stays NaN, and the record's equality treats two NaNs
+        // as equal, so no cruise keeps one key.
+        double cruise = double.IsNaN(_cruiseC) ? double.NaN : Math.Round(_cruiseC / CruiseKeyStep) * CruiseKeyStep;
+        var key = new TimingKey(summary, arrival, options.ShowReturnTrip, stay, cruise, _inTransit);
+
+        // Rows are rebuilt only when an input changes; a new stay, arrival or return box gives a
+        // new key.
+        if (_timingKey != key)
+        {
+            _timingKey = key;
+            // A leg already in transit is not timed.
+            _times = _inTransit
+                ? MissionTimes.Unknown
+                : MissionTimingBridge.Compute(
+                    summary.Origin.Body, summary.Target.Body, arrival, options.ShowReturnTrip, stay, cruise);
+            MissionText.TimeRows(_times, _rows);
+        }
+
+        UpdateFooter(context);
+    }
+
+    // The cruise the edit reads against the mission: it matches with no
+    // interstellar route, a leg in transit, no mission, or no cruise on
+    // either side.
+    private bool CruiseMatches(MissionSnapshot? mission)
+    {
+        if (!_interstellar || _inTransit || mission is not { } read || double.IsNaN(_cruiseC)
+            || double.IsNaN(read.CruiseSpeedC))
+        {
+            return true;
+        }
+
+        // Both clamped to the range a mission plans, then compared to a
+        // relative tolerance.
+        double cruise = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
+        double lifted = Math.Clamp(read.CruiseSpeedC, 0.001, 0.8999999999999999);
+        // The tolerance scales with the mission's speed: at 0.5 c two cruises match within 5e-7 c.
+        return Math.Abs(cruise - lifted) <= CruiseMatchTolerance * lifted;
+    }
+
+    // Seeded from each new vessel's plan rather than from the last edit, so
+    // unedited it reads what the write will store.
+    private void SeedStay(in MissionContext context)
+    {
+        // The tree open is part of the seed.
+        var seed = new StaySeed(
+            context.Host?.Tree, context.Mission is not null,
+            context.Mission?.StaySeconds ?? 0d);
+
+        if (_staySeed == seed)
+        {
+            return;
+        }
+
+        _staySeed = seed;
+        // With no mission the planned stay is read as NaN.
+        _staySeconds = MissionRoutes.NormalizeStay(context.Mission?.StaySeconds ?? double.NaN);
+    }
+
+    private void ClearRoute()
+    {
+        _shown = false;
+        _summary = null;
+        IsMissionRoute = false;
+        _footerKind = FooterKind.None;
+        _footerKey = null;
+    }
+
+    // What the footer shows: the supplies check, the power of an uncrewed
+    // vessel in flight, or nothing.
+    private void UpdateFooter(in MissionContext context)
+    {
+        if (context.Host is not { } host)
+        {
+            SetFooter(FooterKind.None, default);
+            return;
+        }
+
+        // A supplies reading takes the footer before the probe power line, so a vessel with one
+        // never shows the other.
+        if (MissionSupplyCheck.Read(in host, in _times) is { } supplies)
+        {
+            // Short is keyed as 1 or 0 and the mission seconds as 0, so the supplies and probe
+            // shapes can share one key type; Kind keeps the two apart.
+            var key = new FooterKey(
+                FooterKind.Supplies, supplies.Short ? 1 : 0, (byte) supplies.Supply,
+                Format.DurationKey(supplies.ShortBySeconds), 0,
+                supplies.Zone, supplies.ZoneCount);
+            // The text is rebuilt only when the key changes, which also happens when the footer
+            // switches kind.
+            if (_footerKey != key)
+            {
+                var lines = MissionText.SupplyLine(supplies);
+                _footerText = lines.Text;
+                _footerTone = lines.Tone;
+                SetFooter(FooterKind.Supplies, key);
+            }
+
+            return;
+        }
+
+        // Only an uncrewed vessel in flight gets the power line.
+        if (!host.InEditor && host.Vehicle is { } vehicle && IsUncrewed(vehicle)
+            && ProbePower.Read(vehicle) is { State: not ProbeState.None } power)
+        {
+            // The whole mission time, when it is planned.
+            double? charge = _times.Status == MissionTimesStatus.Planned ? _times.TotalSeconds : null;
+            // With no planned mission time long.MaxValue stands for it in the key, so a plan
+            // appearing or going rebuilds the line.
+            var key = new FooterKey(FooterKind.Probe, (byte) power.State, (byte) power.Drain,
+                Format.DurationKey(power.RemainingSeconds), charge is { } set ? Format.DurationKey(set) : long.MaxValue,
+                0, 0);
+            if (_footerKey != key)
+            {
+                var lines = MissionText.ProbeLine(power, charge);
+                _footerText = lines.Text;
+                _footerTone = lines.Tone;
+                SetFooter(FooterKind.Probe, key);
+            }
+
+            return;
+        }
+
+        SetFooter(FooterKind.None, default);
+    }
+
+    private void SetFooter(FooterKind kind, FooterKey key)
+    {
+        _footerKind = kind;
+        // A None footer keeps no key, so the next footer of any kind builds its text afresh.
+        _footerKey = kind == FooterKind.None ? null : key;
+    }
+
+    private static bool IsUncrewed(Vehicle vehicle)
+    {
+        foreach (var seat in vehicle.Crew)
+        {
+            // Any seat with a kitten makes the vessel crewed; a vessel with no seats counts as
+            // uncrewed.
+            if (seat.AssignedKittenHash != KeyHash.Zero)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    public void DrawNoRoute()
+    {
+        try
+        {
+            if (_context.Goal is not { } goal)
+            {
+                return;
+            }
+
+            // The mission block is what a route into the mission comes from,
+            // so its button proposes the route.
+            if (_context.GoalOnMap)
+            {
+                DrawMissionRouteButton();
+            }
+            else
+            {
+                // No route can reach the destination.
+                ConsoleUi.StatusText(NoteText(goal), StatusTone.Muted);
+            }
+        }
+        catch (Exception exception)
+        {
+            // Isolated like the route: stock readouts and the fly button below
+            // keep drawing.
+            LogHelper.WarnOnce("mission-panel-draw-none", $"[DvMap] Mission panel draw without a route failed: {exception}");
+        }
+    }
+
+    public void DrawBody()
+    {
+        // Update leaves _summary and _options set whenever _shown is true; the checks cover draws
+        // before the first Update.
+        if (!_shown || _summary is null || _options is null)
+        {
+            return;
+        }
+
+        try
+        {
+            DrawBodyRows(_summary, _options);
+        }
+        catch (Exception exception)
+        {
+            // Isolated: the fly button below still draws.
+            LogHelper.WarnOnce("mission-panel-draw", $"[DvMap] Mission panel draw failed: {exception}");
+        }
+    }
+
+    private void DrawBodyRows(RouteSummary summary, RouteOptions options)
+    {
+        ImGui.Separator();
+        ConsoleWidgets.RegionHeader("MISSION");
+
+        if (_context.Goal is { } goal)
+        {
+            if (IsMissionRoute)
+            {
+                ConsoleUi.StatusText(MissionLine(goal), StatusTone.Positive);
+            }
+            else if (_context.GoalOnMap)
+            {
+                DrawMissionRouteButton();
+            }
+            else
+            {
+                ConsoleUi.StatusText(NoteText(goal), StatusTone.Muted);
+            }
+        }
+
+        if (_interstellar)
+        {
+            // Writes straight into the shared options; OptionsChanged tells the caller, and the
+            // next Update reads it into the timing key.
+            if (ConsoleUi.CheckboxRow("RETURN TRIP", "DvmMissionReturn", ref options.ShowReturnTrip))
+            {
+                OptionsChanged = true;
+            }
+            ConsoleWidgets.ItemTooltip(ReturnTooltip);
+        }
+
+        // The one value the route does not drive: a moved stay reruns the
+        // times.
+        if (!IsMissionRoute && _end != RouteEnd.Flyby)
+        {
+            DrawStayRow();
+        }
+
+        // A NaN cruise compares false, so the note needs an interstellar leg with a cruise.
+        if (_interstellar && !_inTransit && _cruiseC < 0.001)
+        {
+            ConsoleUi.StatusText(SlowCruiseText, StatusTone.Muted);
+        }
+
+        DrawRows();
+        DrawWriteRow(summary, options);
+    }
+
+    // Asks the route panel to mark the route of the mission.
+    private void DrawMissionRouteButton()
+    {
+        if (ConsoleWidgets.Button("MISSION ROUTE"))
+        {
+            MissionRouteRequested = true;
+        }
+        ConsoleWidgets.ItemTooltip(MissionRouteTooltip);
+    }
+
+    private void DrawStayRow()
+    {
+        ConsoleWidgets.BeginRow("STAY AT DESTINATION");
+        // Shown in days: 129600 s reads as 1.5 d.
+        double days = _staySeconds / SecondsPerDay;
+        ImGui.SetNextItemWidth(-1);
+        // A step of 0 leaves the field without +/- buttons.
+        bool edited = ImGui.InputDouble("##DvmStay", ref days, 0d, 0d, "%.1f d");
+        ConsoleWidgets.ItemTooltip(StayTooltip);
+        ConsoleWidgets.EndRow();
+
+        // NaN and infinite entries are ignored and a negative one is kept at 0: -3 d stores 0 s.
+        if (edited && double.IsFinite(days))
+        {
+            _staySeconds = Math.Max(0d, days) * SecondsPerDay;
+        }
+    }
+
+    private void DrawRows()
+    {
+        foreach (var row in _rows)
+        {
+            if (row.Kind == MissionRowKind.Value)
+            {
+                ConsoleWidgets.Readout(row.Key, row.Value);
+            }
+            else
+            {
+                ConsoleUi.StatusText(row.Key, ToneOf(row.Tone));
+            }
+        }
+    }
+
+    private void DrawWriteRow(RouteSummary summary, RouteOptions options)
+    {
+        // A route already on the mission has nothing left to write.
+        if (IsMissionRoute || _context.Host is not { } host)
+        {
+            return;
+        }
+
+        var body = summary.Target.Body;
+        var home = MissionReader.HomeBody();
+
+        // A destination the mission cannot take says why instead of offering
+        // the write.
+        if (MissionWriter.RefusalFor(body, _end, home) is { } refusal)
+        {
+            ConsoleUi.StatusText(refusal, StatusTone.Muted);
+            return;
+        }
+
+        if (ConsoleWidgets.Button("SET AS MISSION"))
+        {
+            // Held until WriteRequestedMission carries it out.
+            _writeRequest = (host, MissionRoutes.PlanFor(
+                body.Id, home?.Id, _end, options.ShowReturnTrip, _interstellar, _staySeconds, _cruiseC));
+        }
+
+        // With no home body read, body == home is false and the plain tooltip shows.
+        ConsoleWidgets.ItemTooltip(WriteTooltip(host.InEditor, body == home));
+    }
+
+    // The tooltip for where the write happens: in the editor or in flight,
+    // and to the home body or not.
+    private static string WriteTooltip(bool inEditor, bool isHome)
+    {
+        // Flight 0, flight to home 1, editor 2, editor to home 3, the order of WriteTooltips.
+        return WriteTooltips[(inEditor ? 2 : 0) + (isHome ? 1 : 0)];
+    }
+
+    public void DrawFooterLine()
+    {
+        if (!HasFooterLine)
+        {
+            return;
+        }
+
+        ConsoleStyle.PushValueFont();
+        switch (_footerTone)
+        {
+            case MissionTone.Positive:
+                ImGui.TextColored(ConsoleStyle.Positive, _footerText);
+                break;
+            case MissionTone.Pending:
+                ImGui.TextColored(ConsoleStyle.Pending, _footerText);
+                break;
+            case MissionTone.Danger:
+                ImGui.TextColored(ConsoleStyle.Danger, _footerText);
+                break;
+            default:
+                // Any other tone draws muted, as ToneOf maps it.
+                ImGui.TextColored(ConsoleStyle.TextMuted, _footerText);
+                break;
+        }
+
+        ConsoleStyle.PopFont();
+        // Only two kinds reach this line, since None returns above.
+        ConsoleWidgets.ItemTooltip(_footerKind == FooterKind.Supplies ? SuppliesTooltip : ProbeTooltip);
+    }
+
+    // The line above the readout when the route is the vessel's own mission.
+    private string MissionLine(MissionRouteGoal goal)
+    {
+        // A mission's recorded arrival is used when there is one; otherwise the arrival follows
+        // from the goal's end.
+        var arrival = _context.Mission is { } read
+            ? read.Arrival
+            : MissionRoutes.ArrivalOf(goal.End);
+
+        // LowOrbit holds only when a mission is read and its destination is the stock low orbit
+        // goal.
+        var key = new MissionLineKey(goal, arrival, _context.Mission is { } stock
+            && stock.Destination == MissionGoal.LowOrbit);
+        if (_missionLineKey != key)
+        {
+            _missionLineKey = key;
+            _missionLine = "THE VESSEL'S MISSION: "
+                + MissionText.Summary(goal, arrival, key.LowOrbit);
+        }
+
+        return _missionLine;
+    }
+
+    private string NoteText(MissionRouteGoal goal)
+    {
+        // A null body id keys and shows as an empty name.
+        var key = (goal.BodyId ?? "", _context.GoalBodyKnown);
+        if (_noteKey != key)
+        {
+            _noteKey = key;
+            string name = key.Item1.ToUpperInvariant();
+            // A known body means it is in this system but the map has no route to it; otherwise
+            // the body is outside the system.
+            _noteText = key.Item2
+                ? "THE MAP HAS NO ROUTE TO THE MISSION BODY " + name
+                : "THE MISSION GOES TO " + name + ", WHICH IS NOT IN THIS SYSTEM";
+        }
+
+        return _noteText;
+    }
+
+    private static StatusTone ToneOf(MissionTone tone) => tone switch
+    {
+        MissionTone.Positive => StatusTone.Positive,
+        MissionTone.Pending => StatusTone.Pending,
+        MissionTone.Danger => StatusTone.Danger,
+        _ => StatusTone.Muted,
+    };
+
+    private enum FooterKind : byte
+    {
+        None,
+        Supplies,
+        Probe,
+    }
+
+    // Every input the mission times are computed from.
+    private readonly record struct TimingKey(
+        RouteSummary Summary,
+        RouteArrival Arrival,
+        bool ReturnTrip,
+        double StaySeconds,
+        double CruiseSpeedC,
+        bool InTransit);
+
+    // What seeds the stay: the vessel's tree and its planned stay.
+    private readonly record struct StaySeed(object? Tree, bool HasPlan, double PlanStaySeconds);
+
+    // The footer line in two shapes that share one key: the supplies check
+    // and the probe power reading.
+    private readonly record struct FooterKey(
+        FooterKind Kind,
+        int State,
+        int Detail,
+        long Seconds,
+        long MissionSeconds,
+        int Zone,
+        int ZoneCount);
+
+    // What the mission line above the readout is built from.
+    private readonly record struct MissionLineKey(
+        MissionRouteGoal Goal,
+        RouteArrival Arrival,
+        bool LowOrbit);
+}

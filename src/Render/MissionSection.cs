@@ -1,0 +1,594 @@
+/*
+ * Builds and draws the mission rows of the route panel. Update runs once per cycle with the route
+ * summary, options, interstellar leg and mission context. It caches whether the route matches the
+ * vessel's mission, what the planner handoff offers, and the probe power line. The draw methods
+ * only read those fields. A button press just records a request, which the caller later runs with
+ * RunRequestedHandoff or reads through MissionRouteRequested and OptionsChanged. Update clears
+ * these, so the caller must read them between a draw and the next Update. Failures are logged once
+ * and hide the rows instead of propagating.
+ */
+using System;
+using Brutal.ImGuiApi;
+using KSA;
+using DeltaVMap.Core;
+using DeltaVMap.Mission;
+using DeltaVMap.Route;
+using Astro = KSA.Astronomical;
+
+namespace DeltaVMap.Render;
+
+// The stock mission planner rows of the route panel.
+internal sealed class MissionSection
+{
+    internal const bool ShowProbePower = true;
+
+    internal const bool ShowStockEstimate = true;
+
+    // Relative tolerance within which the route's cruise speed counts as the mission's.
+    private const double CruiseMatchTolerance = 0.000001;
+
+    /// <summary>
+    /// Set by Update; DrawBodyRows reads ShowReturnTrip from it and writes the checkbox back into
+    /// it.
+    /// </summary>
+    private RouteOptions? _options;
+    private RouteSummary? _summary;
+    private MissionContext _context;
+    /// <summary>
+    /// True only after UpdateRoute; it gates DrawBody and HasFooterLine, and ClearRoute resets it.
+    /// </summary>
+    private bool _shown;
+    private bool _interstellar;
+    private bool _inTransit;
+    private RouteEnd _end;
+    /// <summary>
+    /// Null when the route already is the mission route or there is no host, which leaves only the
+    /// planner button.
+    /// </summary>
+    private HandoffOffer? _offer;
+
+    // The cruise speed of the interstellar leg as a fraction of c.
+    private double _cruiseC = double.NaN;
+
+    // The probe power line below the mission rows, rebuilt only when its key changes.
+    private FooterKey? _footerKey;
+    private string _footerText = "";
+    private MissionTone _footerTone;
+
+    /// <summary>
+    /// Record equality over these three values decides when UpdateFooter rebuilds the footer text.
+    /// </summary>
+    private readonly record struct FooterKey(int State, int Drain, long Seconds)
+    {
+        public int State { get; init; } = State;
+        public int Drain { get; init; } = Drain;
+        public long Seconds { get; init; } = Seconds;
+    }
+
+    /// <summary>
+    /// Any change in goal, arrival, low orbit flag or stop position rebuilds the mission line.
+    /// </summary>
+    private readonly record struct MissionLineKey(
+        MissionRouteGoal Goal,
+        RouteArrival Arrival,
+        bool LowOrbit,
+        int StopNumber,
+        int StopCount)
+    {
+        public MissionRouteGoal Goal { get; init; } = Goal;
+        public RouteArrival Arrival { get; init; } = Arrival;
+        public bool LowOrbit { get; init; } = LowOrbit;
+        public int StopNumber { get; init; } = StopNumber;
+        public int StopCount { get; init; } = StopCount;
+    }
+
+    // The mission row and its note are cached and rebuilt only when their keys change.
+    private MissionLineKey? _missionLineKey;
+    private string _missionLine = "";
+    /// <summary>
+    /// Null forces the next NoteText call to rebuild; Reset sets it back to null.
+    /// </summary>
+    private (string BodyId, bool Known)? _noteKey;
+    private string _noteText = "";
+
+    private const string MissionRouteTooltip =
+        "Select the route of this vessel's mission: its next stop, its arrival and its trip.";
+
+    private const string ReturnTooltip =
+        "Plans a trip home when the route goes to the Mission Planner. " +
+        "The delta-v of an interstellar route stays one way.";
+
+    private const string ProbeTooltip =
+        "A snapshot of the power balance now: the charge stored aboard over the draw minus the supply. " +
+        "Sunlight, attitude and the loads switched on change it. Every battery aboard counts.";
+
+    private const string EditedText = "THE PLAN WAS EDITED IN THE MISSION PLANNER, CHANGE IT THERE";
+
+    private const string ReplaceTooltipBase =
+        "Write this route as the vessel's quick plan in the stock Mission Planner and open it: " +
+        "destination, arrival and trip, and the cruise speed of an interstellar route. It replaces the steps of the plan.";
+
+    private const string AddTooltipBase =
+        "Add the body of this route as a stop before the trip home of the vessel's mission plan and open the " +
+        "stock Mission Planner. The other steps of the plan stay as they are.";
+
+    private const string EditorTooltip = " It is one undo step.";
+    private const string FlightTooltip = " In flight there is no undo.";
+
+    private const string FromHereTooltip = " The plan starts where the vessel is now.";
+
+    private const string LowOrbitTooltip = " The start body of the plan is the stock LOW ORBIT mission.";
+
+    private const string PlannerTooltip = "Open or close the stock Mission Planner of this vessel.";
+
+    // Invariant format, so the decimal point stays a point on a comma locale.
+    private static readonly string SlowCruiseText = FormattableString.Invariant(
+        $"A STOCK MISSION CRUISES AT {0.001} C OR FASTER");
+
+    /// <summary>
+    /// Built once, when the type is first used; WriteTooltipIndex picks one of them per draw.
+    /// </summary>
+    private static readonly string[] ReplaceTooltips = BuildTooltips(ReplaceTooltipBase);
+    private static readonly string[] AddTooltips = BuildTooltips(AddTooltipBase);
+
+    // One tooltip for each of the eight combinations of editor or flight, starting
+    // where the vessel is or not, and a low orbit destination or not.
+    private static string[] BuildTooltips(string text)
+    {
+        string[] tooltips = new string[8];
+
+        for (int i = 0; i < tooltips.Length; i++)
+        {
+            // The bits mirror WriteTooltipIndex; for example i = 5 means editor, not from here,
+            // low orbit, giving the base text, LowOrbitTooltip, then EditorTooltip.
+            bool inEditor = (i & 4) != 0;
+            bool fromHere = (i & 2) != 0;
+            bool lowOrbit = (i & 1) != 0;
+            tooltips[i] = text
+                        + (fromHere ? FromHereTooltip : "")
+                        + (lowOrbit ? LowOrbitTooltip : "")
+                        + (inEditor ? EditorTooltip : FlightTooltip);
+        }
+        return tooltips;
+    }
+
+    /// <summary>
+    /// Set when the return trip checkbox changes, so the caller can react; each Update and Reset
+    /// clears it.
+    /// </summary>
+    public bool OptionsChanged { get; private set; }
+
+    public bool MissionRouteRequested { get; private set; }
+    /// <summary>
+    /// The last button pressed in a draw overwrites any earlier request.
+    /// </summary>
+    private HandoffRequest? _request;
+
+    public bool IsMissionRoute { get; private set; }
+    /// <summary>
+    /// UpdateFooter and ClearRoute null the key whenever no probe line should show.
+    /// </summary>
+    public bool HasFooterLine => _shown && _footerKey != null;
+
+    /// <summary>
+    /// _interstellar and _cruiseC are left as they are, but ClearRoute hides the rows and the next
+    /// UpdateRoute rewrites both.
+    /// </summary>
+    public void Reset()
+    {
+        _options = null;
+        _context = default;
+        _missionLineKey = null;
+        _noteKey = null;
+        MissionRouteRequested = false;
+        _request = null;
+        OptionsChanged = false;
+        ClearRoute();
+    }
+
+    // Runs the handoff the last draw requested, once per request.
+    public bool RunRequestedHandoff()
+    {
+        if (_request is not { } request)
+        {
+            return false;
+        }
+
+        // Cleared before running, so a failed or throwing handoff is not repeated on the next
+        // call.
+        _request = null;
+        return PlannerHandoff.Run(in request);
+    }
+
+    public void Update(RouteSummary? summary, RouteOptions options, InterstellarSection? leg, in MissionContext context)
+    {
+        // Last cycle's requests and flags are dropped before anything else. Options and context
+        // are stored even for an empty route, so DrawNoRoute can still use the context.
+        MissionRouteRequested = false;
+        _request = null;
+        OptionsChanged = false;
+        _options = options;
+        _context = context;
+
+        try
+        {
+            // A null summary and an empty one both clear the route rows.
+            if (summary is not { IsEmpty: false })
+            {
+                ClearRoute();
+                return;
+            }
+
+            UpdateRoute(summary, options, leg, in context);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.WarnOnce("mission-panel", $"[DvMap] Mission panel update failed: {ex}");
+            ClearRoute();
+        }
+    }
+
+    private void UpdateRoute(RouteSummary summary, RouteOptions options, InterstellarSection? leg, in MissionContext context)
+    {
+        _summary = summary;
+        _shown = true;
+        _interstellar = summary.Interstellar is not null;
+        _inTransit = summary.Interstellar?.InTransit == true;
+        _end = MissionRouteResolver.EndOf(summary.Target.Kind);
+        // Dividing by the speed of light in metres per second gives a fraction of c; 29979245.8
+        // m/s gives 0.1.
+        _cruiseC = _interstellar && leg is not null ? leg.CurrentCruiseSpeed / 299792458.0 : double.NaN;
+        // The route counts as the mission's only when goal, body, end and return trip match and
+        // the cruise speed matches too.
+        IsMissionRoute = MissionRoutes.IsMissionRoute(
+            context.Goal, context.GoalEndOnMap, summary.Target.Body.Id, _end, options.ShowReturnTrip)
+            && CruiseMatches(context.Mission);
+        _offer = !IsMissionRoute && context.Host is { } host ? PlannerHandoff.Offer(in host, summary.Target.Body, _end) : null;
+        UpdateFooter(in context);
+    }
+
+    // An interstellar route only matches the mission when it cruises at the mission's speed.
+    private bool CruiseMatches(MissionSnapshot? mission)
+    {
+        // A route that is not interstellar, a leg already in transit, or no mission snapshot
+        // leaves the cruise out of the match.
+        if (!_interstellar || _inTransit || mission is not { } snapshot)
+        {
+            return true;
+        }
+
+        // An unknown speed on either side does not block the match.
+        if (double.IsNaN(_cruiseC) || double.IsNaN(snapshot.CruiseSpeedC))
+        {
+            return true;
+        }
+
+        // Both speeds are clamped to the same range first, so values beyond a bound compare as the
+        // bound: a route at 0.0005 and a mission at 0.001 both become 0.001 and match. The
+        // tolerance is relative; at 0.5 c the difference may be up to 0.0000005.
+        double route = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
+        double missionCruise = Math.Clamp(snapshot.CruiseSpeedC, 0.001, 0.8999999999999999);
+        return Math.Abs(route - missionCruise) <= CruiseMatchTolerance * missionCruise;
+    }
+
+    /// <summary>
+    /// _context and _options are kept, so DrawNoRoute still has the mission goal and host.
+    /// </summary>
+    private void ClearRoute()
+    {
+        _shown = false;
+        _summary = null;
+        IsMissionRoute = false;
+        _offer = null;
+        _footerKey = null;
+    }
+
+    // The probe power line is shown in flight only, for an uncrewed vessel with a power reading.
+    private void UpdateFooter(in MissionContext context)
+    {
+        // A line is needed only for a vessel in flight that has no assigned crew and a power
+        // reading whose state is not None.
+        if (context.Host is not { InEditor: false, Vehicle: { } vehicle } || !IsUncrewed(vehicle)
+            || ProbePower.Read(vehicle) is not { State: not ProbeState.None } reading)
+        {
+            _footerKey = null;
+            return;
+        }
+
+        // The remaining time enters through Format.DurationKey, so rebuilds follow that key rather
+        // than the raw seconds.
+        FooterKey key = new((int)reading.State, (int)reading.Drain, Format.DurationKey(reading.RemainingSeconds));
+
+        // The text is rebuilt only when the key changes.
+        if (_footerKey != key)
+        {
+            _footerKey = key;
+            (_footerText, _footerTone) = MissionText.ProbeLine(in reading);
+        }
+    }
+
+    /// <summary>
+    /// A vessel counts as uncrewed when no seat has a non-zero kitten hash; a vessel with no seats
+    /// counts as uncrewed.
+    /// </summary>
+    private static bool IsUncrewed(Vehicle vehicle)
+    {
+        foreach (IVASeat seat in vehicle.Crew)
+        {
+            if (seat.AssignedKittenHash != KeyHash.Zero)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// When there is no route, this shows the mission route button if the goal lies on the map, the
+    /// note otherwise, and the planner button when there is a host.
+    /// </summary>
+    public void DrawNoRoute()
+    {
+        try
+        {
+            if (_context.Goal is { } goal)
+            {
+                if (_context.GoalOnMap)
+                {
+                    DrawMissionRouteButton();
+                }
+                else
+                {
+                    ConsoleUi.StatusText(NoteText(in goal), StatusTone.Muted);
+                }
+            }
+
+            if (_context.Host is not null)
+            {
+                DrawPlannerButton();
+            }
+        }
+        catch (Exception ex)
+        {
+            LogHelper.WarnOnce("mission-panel-draw-none", $"[DvMap] Mission panel draw without a route failed: {ex}");
+        }
+    }
+
+    public void DrawBody()
+    {
+        // Nothing is drawn until an Update has shown a non-empty route.
+        if (!_shown || _summary is null || _options is null)
+        {
+            return;
+        }
+
+        try
+        {
+            DrawBodyRows(_summary, _options);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.WarnOnce("mission-panel-draw", $"[DvMap] Mission panel draw failed: {ex}");
+        }
+    }
+
+    private void DrawBodyRows(RouteSummary summary, RouteOptions options)
+    {
+        ImGui.Separator();
+        ConsoleWidgets.RegionHeader("MISSION".AsSpan());
+
+        // A matching route shows the positive mission line. If it does not match, the button
+        // appears when the goal is on the map; otherwise the note appears.
+        if (_context.Goal is { } goal)
+        {
+            if (IsMissionRoute)
+            {
+                ConsoleUi.StatusText(MissionLine(in goal), StatusTone.Positive);
+            }
+            else if (_context.GoalOnMap)
+            {
+                DrawMissionRouteButton();
+            }
+            else
+            {
+                ConsoleUi.StatusText(NoteText(in goal), StatusTone.Muted);
+            }
+        }
+
+        if (_interstellar)
+        {
+            // The checkbox writes straight into options.ShowReturnTrip through the ref.
+            if (ConsoleUi.CheckboxRow("RETURN TRIP".AsSpan(), "DvmMissionReturn".AsSpan(), ref options.ShowReturnTrip))
+            {
+                OptionsChanged = true;
+            }
+
+            ConsoleWidgets.ItemTooltip(ReturnTooltip.AsSpan());
+        }
+
+        // A cruise below the floor cannot be a stock mission.
+        if (_interstellar && !_inTransit && _cruiseC < 0.001)
+        {
+            ConsoleUi.StatusText(SlowCruiseText, StatusTone.Muted);
+        }
+
+        DrawHandoffRows(summary, options);
+    }
+
+    private void DrawMissionRouteButton()
+    {
+        if (ConsoleWidgets.Button("MISSION ROUTE".AsSpan()))
+        {
+            MissionRouteRequested = true;
+        }
+
+        ConsoleWidgets.ItemTooltip(MissionRouteTooltip.AsSpan());
+    }
+
+    private void DrawHandoffRows(RouteSummary summary, RouteOptions options)
+    {
+        if (_context.Host is not { } host)
+        {
+            return;
+        }
+
+        if (_offer is { } offer)
+        {
+            // A general refusal takes precedence. With neither action allowed, the edited plan
+            // message shows instead.
+            if (offer.Refusal is { } refusal)
+            {
+                ConsoleUi.StatusText(refusal, StatusTone.Muted);
+            }
+            else if (!offer.CanReplace && !offer.CanAddStop)
+            {
+                ConsoleUi.StatusText(EditedText, StatusTone.Muted);
+            }
+            else
+            {
+                Astro target = summary.Target.Body;
+
+                if (offer.CanReplace)
+                {
+                    if (offer.ReplaceRefusal is { } replaceRefusal)
+                    {
+                        ConsoleUi.StatusText(replaceRefusal, StatusTone.Muted);
+                    }
+                    else
+                    {
+                        // The plan is rebuilt on every draw from the offer's start and home, the
+                        // route end, the return trip option and the cruise speed.
+                        MissionWrite replacePlan = MissionRoutes.PlanFor(target.Id, offer.StartId, offer.HomeId, _end,
+                            options.ShowReturnTrip, _interstellar, _cruiseC);
+                        int tooltip = WriteTooltipIndex(offer.InEditor, offer.FromHere,
+                            replacePlan.Destination == MissionGoal.LowOrbit);
+                        if (ConsoleWidgets.Button("REPLACE MISSION".AsSpan()))
+                        {
+                            _request = new HandoffRequest(HandoffAction.Replace, host, replacePlan, offer.FromHere);
+                        }
+
+                        ConsoleWidgets.ItemTooltip(ReplaceTooltips[tooltip].AsSpan());
+                    }
+                }
+
+                if (offer.CanAddStop)
+                {
+                    if (ConsoleWidgets.Button("ADD AS STOP".AsSpan()))
+                    {
+                        _request = new HandoffRequest(HandoffAction.AddStop, host,
+                            MissionRoutes.StopFor(target.Id, _end), offer.FromHere);
+                    }
+
+                    // The add stop tooltip never uses the low orbit text, so only even indexes of
+                    // AddTooltips are picked.
+                    ConsoleWidgets.ItemTooltip(
+                        AddTooltips[WriteTooltipIndex(offer.InEditor, offer.FromHere, lowOrbit: false)].AsSpan());
+                }
+            }
+        }
+
+        DrawPlannerButton();
+    }
+
+    private void DrawPlannerButton()
+    {
+        if (_context.Host is not { } host)
+        {
+            return;
+        }
+
+        // The button toggles the planner open and closed.
+        if (ConsoleWidgets.Button((PlannerHandoff.PlannerOpen()
+            ? "CLOSE MISSION PLANNER" : "OPEN MISSION PLANNER").AsSpan()))
+        {
+            _request = new HandoffRequest(HandoffAction.OpenPlanner, host, default, false);
+        }
+
+        ConsoleWidgets.ItemTooltip(PlannerTooltip.AsSpan());
+    }
+
+    /// <summary>
+    /// For example flight, from here and low orbit gives 0 + 2 + 1 = 3, the BuildTooltips entry
+    /// with both extra texts and the flight text.
+    /// </summary>
+    private static int WriteTooltipIndex(bool inEditor, bool fromHere, bool lowOrbit)
+        => (inEditor ? 4 : 0) + (fromHere ? 2 : 0) + (lowOrbit ? 1 : 0);
+
+    public void DrawFooterLine()
+    {
+        if (!HasFooterLine)
+        {
+            return;
+        }
+
+        // The font is pushed before the coloured text and popped after it, so the tooltip attaches
+        // to that text item.
+        ConsoleStyle.PushValueFont();
+
+        switch (_footerTone)
+        {
+            case MissionTone.Positive:
+                ImGui.TextColored(ConsoleStyle.Positive, _footerText);
+                break;
+
+            case MissionTone.Pending:
+                ImGui.TextColored(ConsoleStyle.Pending, _footerText);
+                break;
+
+            case MissionTone.Danger:
+                ImGui.TextColored(ConsoleStyle.Danger, _footerText);
+                break;
+
+            // Any tone other than the three listed is drawn muted.
+            default:
+                ImGui.TextColored(ConsoleStyle.TextMuted, _footerText);
+                break;
+        }
+
+        ConsoleStyle.PopFont();
+
+        ConsoleWidgets.ItemTooltip(ProbeTooltip.AsSpan());
+    }
+
+    private string MissionLine(in MissionRouteGoal goal)
+    {
+        MissionStepGoal? step = _context.Mission?.Steps;
+
+        // Without a step, the arrival comes from the mission snapshot. With a step, or with no
+        // mission, it comes from the goal's end.
+        RouteArrival arrival = step is null && _context.Mission is { } mission
+            ? mission.Arrival
+            : MissionRoutes.ArrivalOf(goal.End);
+        // Low orbit is true for a low orbit step or, without a step, for a low orbit destination.
+        bool lowOrbit = step?.Kind == StepGoalKind.LowOrbit
+            || (step is null && _context.Mission?.Destination == MissionGoal.LowOrbit);
+
+        // Stop number and count are 0 when the mission has no step goal.
+        MissionLineKey key = new(goal, arrival, lowOrbit, step?.StopNumber ?? 0, step?.StopCount ?? 0);
+        if (_missionLineKey != key)
+        {
+            _missionLineKey = key;
+            _missionLine = $"THE VESSEL'S MISSION: {MissionText.Summary(in goal, arrival, lowOrbit,
+                key.StopNumber, key.StopCount)}";
+        }
+
+        return _missionLine;
+    }
+
+    private string NoteText(in MissionRouteGoal goal)
+    {
+        (string BodyId, bool Known) key = (goal.BodyId ?? "", _context.GoalBodyKnown);
+        if (_noteKey != key)
+        {
+            _noteKey = key;
+            string body = key.BodyId.ToUpperInvariant();
+            // Known means the body is in this system but the map has no route to it.
+            _noteText = key.Known
+                ? $"THE MAP HAS NO ROUTE TO THE MISSION BODY {body}"
+                : $"THE MISSION GOES TO {body}, WHICH IS NOT IN THIS SYSTEM";
+        }
+
+        return _noteText;
+    }
+}
