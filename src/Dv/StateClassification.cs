@@ -2,12 +2,16 @@ using KSA;
 
 namespace DeltaVMap.Dv;
 
-/// <summary>The elliptic/hyperbolic verdicts a craft can be in.</summary>
+/// <summary>The elliptic/hyperbolic verdicts a craft can be in, and the map states of a body it routes between.</summary>
 internal enum StateKind
 {
     Elliptic,
     Hyperbolic,
-    Open
+    Open,
+    Surface,
+    LowOrbit,
+    Transfer,
+    Intercept
 }
 
 /// <summary>

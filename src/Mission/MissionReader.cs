@@ -53,16 +53,17 @@ internal static class MissionReader
                 goal,
                 mission.BodyId ?? "",
                 goal == MissionGoal.LowOrbit ? RouteArrival.Orbit : ToRoute(mission.Arrival),
-                mission.Trip == VehicleMissionTrip.OneWay,
+                mission.Trip == VehicleMissionTrip.Return,
                 mission.CruiseSpeedC,
                 mission.Custom,
                 Arrived: false,
                 Returned: mission.ReturnedAt != null,
                 ReturnBodyId: VehicleMissionSteps.FindReturn(mission)?.Id,
-                StartBodyId: mission.Start?.Body is { Length: > 0 } body
+                LowOrbitBodyId: mission.Start?.Body is { Length: > 0 } body
                     ? body
                     : home?.Id,
-                Edited: mission.Edited);
+                Edited: mission.Edited,
+                StaySeconds: mission.Stay.Seconds());
 
             // The step list is the mission's own path; the goal fields are a
             // fallback for a mission that carries none.

@@ -18,6 +18,9 @@ internal static class MissionRoutes
     public const double MinCruiseSpeedC = 0.001;
     public const double MaxCruiseSpeedC = 0.8999999999999999d;
 
+	/// <summary>One day: the stay used when the given one is not a finite number</summary>
+	public const double DefaultStaySeconds = 86400.0;
+
     public static MissionRouteGoal? DefaultRoute(MissionSnapshot? mission, string homeBodyId)
     {
         if (mission is not { } goal)
@@ -235,6 +238,38 @@ internal static class MissionRoutes
 
         return new MissionWrite(MissionGoal.Body, targetBodyId, ArrivalOf(end), returnTrip, cruise);
     }
+
+	/// <summary>
+	/// The mission write SET AS MISSION makes for its target: the home body is
+	/// the stock low-orbit mission; any other body a body trip with
+	/// the picked end's arrival, the return toggle and, when interstellar, the
+	/// clamped cruise speed. The stay is always normalized and written.
+	/// </summary>
+	public static MissionWrite PlanFor(
+		string targetBodyId, string homeBodyId, RouteEnd end, bool returnTrip,
+		bool interstellar, double staySeconds, double cruiseSpeedC)
+	{
+		// The stay is normalized before the home-body branch so that both writes carry it. For
+		// example, -5 becomes 0, and NaN or infinity becomes 86400.
+		double stay = NormalizeStay(staySeconds);
+		// The empty-home guard stops an empty target from matching an empty home id and becoming a
+		// low-orbit write. Ordinal comparison matches the body checks in DefaultRoute and
+		// IsMissionRoute.
+		if (!string.IsNullOrEmpty(homeBodyId) && string.Equals(targetBodyId, homeBodyId, StringComparison.Ordinal))
+			return new MissionWrite(MissionGoal.LowOrbit, "", RouteArrival.Orbit, returnTrip, null, stay);
+		// Outside interstellar, or without a speed, no cruise is written.
+		double? cruise = interstellar && !double.IsNaN(cruiseSpeedC)
+			? Math.Clamp(cruiseSpeedC, MinCruiseSpeedC, MaxCruiseSpeedC)
+			: null;
+		// Any cruise written here is already clamped. For example, 0.95 becomes MaxCruiseSpeedC
+		// and 0.0 becomes 0.001. Positive infinity also clamps to the top, since only NaN is
+		// turned away.
+		return new MissionWrite(MissionGoal.Body, targetBodyId, ArrivalOf(end), returnTrip, cruise, stay);
+	}
+
+	/// <summary>The stay at the destination: at least zero, <see cref="DefaultStaySeconds"/> when not finite.</summary>
+	public static double NormalizeStay(double seconds) =>
+		double.IsFinite(seconds) ? Math.Max(0.0, seconds) : DefaultStaySeconds;
 
     /// <summary>
     /// The mission write for a stop at the target body, ending the way the given leg ends,

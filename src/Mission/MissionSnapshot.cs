@@ -21,7 +21,8 @@ internal readonly record struct MissionSnapshot(
     bool Edited = false,
     MissionStepGoal? Steps = null,
     int? StepsHash = null,
-    int DoneSteps = 0)
+    int DoneSteps = 0,
+    double StaySeconds = 0)
 {
     /// <summary>Whether the run reached its end: the step goal's completed state when
     /// steps are set, otherwise the return leg of a body mission.</summary>

@@ -35,7 +35,8 @@ internal readonly record struct MissionWrite(
     string BodyId,
     RouteArrival Arrival,
     bool Return,
-    double? CruiseSpeedC);
+    double? CruiseSpeedC,
+    double StaySeconds = 0);
 
 /// <summary>
 /// The rides a Mission tab table holds: each current leg with every place it touches, and the step
