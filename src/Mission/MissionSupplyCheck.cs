@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using DeltaVMap.Core;
 using KSA;
 
@@ -230,7 +231,7 @@ internal static class MissionText
     ///   The probe-core line: the core's state, or whether its battery empties before the time the plan
     ///   has taken, with that time.
     /// </summary>
-    public static (string Text, MissionTone Tone) ProbeLine(in ProbeReading reading, double? missionSeconds)
+    public static (string Text, MissionTone Tone) ProbeLine(in ProbeReading reading, double? missionSeconds = null)
     {
         // The core's state is checked before its battery. States not listed here fall through to
         // the drain checks.
@@ -282,29 +283,45 @@ internal static class MissionText
         _ => "FOOD",
     };
 
-    /// <summary>The one-line route summary both panels show next to the times.</summary>
-    public static string Summary(in MissionRouteGoal goal, RouteArrival arrival, bool lowOrbit)
+    /// <summary>
+    /// Precedence is WayHome, then low orbit, then stop numbering, then plain arrival and trip.
+    /// For body "moon" with Land arrival, stop 2 of 3 gives "MOON, LAND, STOP 2 OF 3", while a
+    /// stop count of 1 gives "MOON, LAND, ONE WAY".
+    /// </summary>
+    public static string Summary(in MissionRouteGoal goal, RouteArrival arrival, bool lowOrbit, int stopNumber = 0, int stopCount = 0)
     {
-        // A missing body id prints as an empty name rather than throwing.
+        // A null BodyId becomes an empty name, so the text still builds.
         string body = (goal.BodyId ?? "").ToUpperInvariant();
-        // The way home ignores the trip kind, the low orbit flag and the arrival.
         if (goal.WayHome)
         {
-            return $"BACK TO {body}";
+            return "BACK TO " + body;
         }
         string trip = goal.Return ? "RETURN" : "ONE WAY";
-        // Low orbit replaces the arrival word.
         if (lowOrbit)
         {
-            return $"{body} LOW ORBIT, {trip}";
+            return body + " LOW ORBIT, " + trip;
         }
-        string arrive = arrival switch
+        string kind;
+        switch (arrival)
         {
-            RouteArrival.Flyby => "FLYBY",
-            RouteArrival.Land => "LAND",
-            _ => "ORBIT",
-        };
-        return $"{body}, {arrive}, {trip}";
+            case RouteArrival.Flyby:
+                kind = "FLYBY";
+                break;
+            case RouteArrival.Land:
+                kind = "LAND";
+                break;
+            // Any arrival other than Flyby and Land reads as ORBIT.
+            default:
+                kind = "ORBIT";
+                break;
+        }
+        // A numbered stop replaces the trip word, so a multi-stop line never says RETURN or
+        // ONE WAY.
+        if (stopCount > 1 && stopNumber > 0)
+        {
+            return body + ", " + kind + ", STOP " + stopNumber.ToString(CultureInfo.InvariantCulture) + " OF " + stopCount.ToString(CultureInfo.InvariantCulture);
+        }
+        return body + ", " + kind + ", " + trip;
     }
 
     private static MissionRow Readout(string key, double seconds)

@@ -13,24 +13,13 @@ namespace DeltaVMap.Render;
 /// FLY TO button: the read of the vessel's mission, one control to make the
 /// route into it, and the not-written values.
 /// </summary>
-internal sealed class MissionSection
+internal sealed partial class MissionSection
 {
     // The stay is edited in days of exactly 24 hours.
     private const double SecondsPerDay = 86400d;
 
     // The step the cruise is rounded to for the timing key.
     private const double CruiseKeyStep = 1e-06;
-
-    // The relative difference at which two cruise speeds still match.
-    private const double CruiseMatchTolerance = 1e-06;
-
-    private const string MissionRouteTooltip =
-        "Select the route of this vessel's mission: its destination, "
-        + "its arrival and its trip.";
-
-    private const string ReturnTooltip =
-        "Counts the trip home in the mission time. "
-        + "The delta-v of an interstellar route stays one way.";
 
     private const string StayTooltip =
         "How long the vessel stays at the destination. "
@@ -44,11 +33,6 @@ internal sealed class MissionSection
         + "stock life support forecast. The stock windows time a mission "
         + "in flight from its launch at the home body, so their figures can "
         + "differ.";
-
-    private const string ProbeTooltip =
-        "A snapshot of the power balance now: the charge stored aboard over "
-        + "the draw minus the supply. Sunlight, attitude and the loads "
-        + "switched on change it. Every battery aboard counts.";
 
     private const string WriteTooltipBase =
         "Write this route into the vessel's mission: destination, arrival, "
@@ -80,20 +64,6 @@ internal sealed class MissionSection
     private static readonly string SlowCruiseText = FormattableString.Invariant(
         $"MISSION TIME AT {0.001} C, THE SLOWEST CRUISE A STOCK MISSION PLANS");
 
-    private RouteOptions? _options;
-    private RouteSummary? _summary;
-    private MissionContext _context;
-
-    // Whether a route is shown.
-    private bool _shown;
-    private bool _interstellar;
-    private bool _inTransit;
-    private RouteEnd _end;
-
-    /// <summary>
-    /// NaN means no interstellar cruise; it stays NaN when no leg is given.
-    /// </summary>
-    private double _cruiseC = double.NaN;
     private double _staySeconds = SecondsPerDay;
 
     // Seeds _staySeconds until it is edited, for each vessel afresh.
@@ -106,21 +76,6 @@ internal sealed class MissionSection
 
     // The line below the readout and the key it was built for.
     private FooterKind _footerKind;
-    private FooterKey? _footerKey;
-    private string _footerText = "";
-    private MissionTone _footerTone;
-
-    // The MISSION ROUTE button was pressed this frame.
-    public bool MissionRouteRequested { get; private set; }
-
-    // The return trip box was checked or unchecked.
-    public bool OptionsChanged { get; private set; }
-
-    // The line above the readout, rebuilt only when its key changes.
-    private MissionLineKey? _missionLineKey;
-    private (string Name, bool KnownBody)? _noteKey;
-    private string _missionLine = "";
-    private string _noteText = "";
 
     // A write the button asked for, carried out by WriteRequestedMission.
     private (MissionHost Host, MissionWrite Plan)? _writeRequest;
@@ -129,9 +84,6 @@ internal sealed class MissionSection
 
     // One line below the readout.
     public bool HasFooterLine => _shown && _footerKind != FooterKind.None;
-
-    // A route is shown, and it is the vessel's mission.
-    public bool IsMissionRoute { get; private set; }
 
     /// <summary>
     /// Clears the stay seed but not the stay itself; the next Update reseeds it.
@@ -148,6 +100,7 @@ internal sealed class MissionSection
         _noteKey = null;
         MissionRouteRequested = false;
         _writeRequest = null;
+        _request = null;
         OptionsChanged = false;
         ClearRoute();
     }
@@ -176,6 +129,7 @@ internal sealed class MissionSection
         // and the next Update, or it is lost.
         MissionRouteRequested = false;
         _writeRequest = null;
+        _request = null;
         OptionsChanged = false;
         _options = options;
         _context = context;
@@ -269,26 +223,8 @@ internal sealed class MissionSection
             MissionText.TimeRows(_times, _rows);
         }
 
+        _offer = !IsMissionRoute && context.Host is { } offerHost ? PlannerHandoff.Offer(in offerHost, summary.Target.Body, _end) : null;
         UpdateFooter(context);
-    }
-
-    // The cruise the edit reads against the mission: it matches with no
-    // interstellar route, a leg in transit, no mission, or no cruise on
-    // either side.
-    private bool CruiseMatches(MissionSnapshot? mission)
-    {
-        if (!_interstellar || _inTransit || mission is not { } read || double.IsNaN(_cruiseC)
-            || double.IsNaN(read.CruiseSpeedC))
-        {
-            return true;
-        }
-
-        // Both clamped to the range a mission plans, then compared to a
-        // relative tolerance.
-        double cruise = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
-        double lifted = Math.Clamp(read.CruiseSpeedC, 0.001, 0.8999999999999999);
-        // The tolerance scales with the mission's speed: at 0.5 c two cruises match within 5e-7 c.
-        return Math.Abs(cruise - lifted) <= CruiseMatchTolerance * lifted;
     }
 
     // Seeded from each new vessel's plan rather than from the last edit, so
@@ -317,6 +253,7 @@ internal sealed class MissionSection
         IsMissionRoute = false;
         _footerKind = FooterKind.None;
         _footerKey = null;
+        _offer = null;
     }
 
     // What the footer shows: the supplies check, the power of an uncrewed
@@ -384,70 +321,6 @@ internal sealed class MissionSection
         _footerKey = kind == FooterKind.None ? null : key;
     }
 
-    private static bool IsUncrewed(Vehicle vehicle)
-    {
-        foreach (var seat in vehicle.Crew)
-        {
-            // Any seat with a kitten makes the vessel crewed; a vessel with no seats counts as
-            // uncrewed.
-            if (seat.AssignedKittenHash != KeyHash.Zero)
-            {
-                return false;
-            }
-        }
-
-        return true;
-    }
-
-    public void DrawNoRoute()
-    {
-        try
-        {
-            if (_context.Goal is not { } goal)
-            {
-                return;
-            }
-
-            // The mission block is what a route into the mission comes from,
-            // so its button proposes the route.
-            if (_context.GoalOnMap)
-            {
-                DrawMissionRouteButton();
-            }
-            else
-            {
-                // No route can reach the destination.
-                ConsoleUi.StatusText(NoteText(goal), StatusTone.Muted);
-            }
-        }
-        catch (Exception exception)
-        {
-            // Isolated like the route: stock readouts and the fly button below
-            // keep drawing.
-            LogHelper.WarnOnce("mission-panel-draw-none", $"[DvMap] Mission panel draw without a route failed: {exception}");
-        }
-    }
-
-    public void DrawBody()
-    {
-        // Update leaves _summary and _options set whenever _shown is true; the checks cover draws
-        // before the first Update.
-        if (!_shown || _summary is null || _options is null)
-        {
-            return;
-        }
-
-        try
-        {
-            DrawBodyRows(_summary, _options);
-        }
-        catch (Exception exception)
-        {
-            // Isolated: the fly button below still draws.
-            LogHelper.WarnOnce("mission-panel-draw", $"[DvMap] Mission panel draw failed: {exception}");
-        }
-    }
-
     private void DrawBodyRows(RouteSummary summary, RouteOptions options)
     {
         ImGui.Separator();
@@ -495,16 +368,7 @@ internal sealed class MissionSection
 
         DrawRows();
         DrawWriteRow(summary, options);
-    }
-
-    // Asks the route panel to mark the route of the mission.
-    private void DrawMissionRouteButton()
-    {
-        if (ConsoleWidgets.Button("MISSION ROUTE"))
-        {
-            MissionRouteRequested = true;
-        }
-        ConsoleWidgets.ItemTooltip(MissionRouteTooltip);
+        DrawHandoffRows(summary, options);
     }
 
     private void DrawStayRow()
@@ -529,7 +393,7 @@ internal sealed class MissionSection
     {
         foreach (var row in _rows)
         {
-            if (row.Kind == MissionRowKind.Value)
+            if (row.Kind == MissionRowKind.Readout)
             {
                 ConsoleWidgets.Readout(row.Key, row.Value);
             }
@@ -608,47 +472,6 @@ internal sealed class MissionSection
         ConsoleWidgets.ItemTooltip(_footerKind == FooterKind.Supplies ? SuppliesTooltip : ProbeTooltip);
     }
 
-    // The line above the readout when the route is the vessel's own mission.
-    private string MissionLine(MissionRouteGoal goal)
-    {
-        // A mission's recorded arrival is used when there is one; otherwise the arrival follows
-        // from the goal's end.
-        var arrival = _context.Mission is { } read
-            ? read.Arrival
-            : MissionRoutes.ArrivalOf(goal.End);
-
-        // LowOrbit holds only when a mission is read and its destination is the stock low orbit
-        // goal.
-        var key = new MissionLineKey(goal, arrival, _context.Mission is { } stock
-            && stock.Destination == MissionGoal.LowOrbit);
-        if (_missionLineKey != key)
-        {
-            _missionLineKey = key;
-            _missionLine = "THE VESSEL'S MISSION: "
-                + MissionText.Summary(goal, arrival, key.LowOrbit);
-        }
-
-        return _missionLine;
-    }
-
-    private string NoteText(MissionRouteGoal goal)
-    {
-        // A null body id keys and shows as an empty name.
-        var key = (goal.BodyId ?? "", _context.GoalBodyKnown);
-        if (_noteKey != key)
-        {
-            _noteKey = key;
-            string name = key.Item1.ToUpperInvariant();
-            // A known body means it is in this system but the map has no route to it; otherwise
-            // the body is outside the system.
-            _noteText = key.Item2
-                ? "THE MAP HAS NO ROUTE TO THE MISSION BODY " + name
-                : "THE MISSION GOES TO " + name + ", WHICH IS NOT IN THIS SYSTEM";
-        }
-
-        return _noteText;
-    }
-
     private static StatusTone ToneOf(MissionTone tone) => tone switch
     {
         MissionTone.Positive => StatusTone.Positive,
@@ -686,10 +509,4 @@ internal sealed class MissionSection
         long MissionSeconds,
         int Zone,
         int ZoneCount);
-
-    // What the mission line above the readout is built from.
-    private readonly record struct MissionLineKey(
-        MissionRouteGoal Goal,
-        RouteArrival Arrival,
-        bool LowOrbit);
 }

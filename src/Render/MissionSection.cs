@@ -18,7 +18,7 @@ using Astro = KSA.Astronomical;
 namespace DeltaVMap.Render;
 
 // The stock mission planner rows of the route panel.
-internal sealed class MissionSection
+internal sealed partial class MissionSection
 {
     internal const bool ShowProbePower = true;
 
@@ -50,20 +50,11 @@ internal sealed class MissionSection
     // The cruise speed of the interstellar leg as a fraction of c.
     private double _cruiseC = double.NaN;
 
-    // The probe power line below the mission rows, rebuilt only when its key changes.
+    // The footer line below the mission rows, rebuilt only when its key changes.
     private FooterKey? _footerKey;
     private string _footerText = "";
     private MissionTone _footerTone;
 
-    /// <summary>
-    /// Record equality over these three values decides when UpdateFooter rebuilds the footer text.
-    /// </summary>
-    private readonly record struct FooterKey(int State, int Drain, long Seconds)
-    {
-        public int State { get; init; } = State;
-        public int Drain { get; init; } = Drain;
-        public long Seconds { get; init; } = Seconds;
-    }
 
     /// <summary>
     /// Any change in goal, arrival, low orbit flag or stop position rebuilds the mission line.
@@ -95,7 +86,7 @@ internal sealed class MissionSection
         "Select the route of this vessel's mission: its next stop, its arrival and its trip.";
 
     private const string ReturnTooltip =
-        "Plans a trip home when the route goes to the Mission Planner. " +
+        "Counts the trip home in the mission time, and plans one when the route goes to the Mission Planner. " +
         "The delta-v of an interstellar route stays one way.";
 
     private const string ProbeTooltip =
@@ -120,10 +111,6 @@ internal sealed class MissionSection
     private const string LowOrbitTooltip = " The start body of the plan is the stock LOW ORBIT mission.";
 
     private const string PlannerTooltip = "Open or close the stock Mission Planner of this vessel.";
-
-    // Invariant format, so the decimal point stays a point on a comma locale.
-    private static readonly string SlowCruiseText = FormattableString.Invariant(
-        $"A STOCK MISSION CRUISES AT {0.001} C OR FASTER");
 
     /// <summary>
     /// Built once, when the type is first used; WriteTooltipIndex picks one of them per draw.
@@ -165,26 +152,6 @@ internal sealed class MissionSection
     private HandoffRequest? _request;
 
     public bool IsMissionRoute { get; private set; }
-    /// <summary>
-    /// UpdateFooter and ClearRoute null the key whenever no probe line should show.
-    /// </summary>
-    public bool HasFooterLine => _shown && _footerKey != null;
-
-    /// <summary>
-    /// _interstellar and _cruiseC are left as they are, but ClearRoute hides the rows and the next
-    /// UpdateRoute rewrites both.
-    /// </summary>
-    public void Reset()
-    {
-        _options = null;
-        _context = default;
-        _missionLineKey = null;
-        _noteKey = null;
-        MissionRouteRequested = false;
-        _request = null;
-        OptionsChanged = false;
-        ClearRoute();
-    }
 
     // Runs the handoff the last draw requested, once per request.
     public bool RunRequestedHandoff()
@@ -198,53 +165,6 @@ internal sealed class MissionSection
         // call.
         _request = null;
         return PlannerHandoff.Run(in request);
-    }
-
-    public void Update(RouteSummary? summary, RouteOptions options, InterstellarSection? leg, in MissionContext context)
-    {
-        // Last cycle's requests and flags are dropped before anything else. Options and context
-        // are stored even for an empty route, so DrawNoRoute can still use the context.
-        MissionRouteRequested = false;
-        _request = null;
-        OptionsChanged = false;
-        _options = options;
-        _context = context;
-
-        try
-        {
-            // A null summary and an empty one both clear the route rows.
-            if (summary is not { IsEmpty: false })
-            {
-                ClearRoute();
-                return;
-            }
-
-            UpdateRoute(summary, options, leg, in context);
-        }
-        catch (Exception ex)
-        {
-            LogHelper.WarnOnce("mission-panel", $"[DvMap] Mission panel update failed: {ex}");
-            ClearRoute();
-        }
-    }
-
-    private void UpdateRoute(RouteSummary summary, RouteOptions options, InterstellarSection? leg, in MissionContext context)
-    {
-        _summary = summary;
-        _shown = true;
-        _interstellar = summary.Interstellar is not null;
-        _inTransit = summary.Interstellar?.InTransit == true;
-        _end = MissionRouteResolver.EndOf(summary.Target.Kind);
-        // Dividing by the speed of light in metres per second gives a fraction of c; 29979245.8
-        // m/s gives 0.1.
-        _cruiseC = _interstellar && leg is not null ? leg.CurrentCruiseSpeed / 299792458.0 : double.NaN;
-        // The route counts as the mission's only when goal, body, end and return trip match and
-        // the cruise speed matches too.
-        IsMissionRoute = MissionRoutes.IsMissionRoute(
-            context.Goal, context.GoalEndOnMap, summary.Target.Body.Id, _end, options.ShowReturnTrip)
-            && CruiseMatches(context.Mission);
-        _offer = !IsMissionRoute && context.Host is { } host ? PlannerHandoff.Offer(in host, summary.Target.Body, _end) : null;
-        UpdateFooter(in context);
     }
 
     // An interstellar route only matches the mission when it cruises at the mission's speed.
@@ -269,42 +189,6 @@ internal sealed class MissionSection
         double route = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
         double missionCruise = Math.Clamp(snapshot.CruiseSpeedC, 0.001, 0.8999999999999999);
         return Math.Abs(route - missionCruise) <= CruiseMatchTolerance * missionCruise;
-    }
-
-    /// <summary>
-    /// _context and _options are kept, so DrawNoRoute still has the mission goal and host.
-    /// </summary>
-    private void ClearRoute()
-    {
-        _shown = false;
-        _summary = null;
-        IsMissionRoute = false;
-        _offer = null;
-        _footerKey = null;
-    }
-
-    // The probe power line is shown in flight only, for an uncrewed vessel with a power reading.
-    private void UpdateFooter(in MissionContext context)
-    {
-        // A line is needed only for a vessel in flight that has no assigned crew and a power
-        // reading whose state is not None.
-        if (context.Host is not { InEditor: false, Vehicle: { } vehicle } || !IsUncrewed(vehicle)
-            || ProbePower.Read(vehicle) is not { State: not ProbeState.None } reading)
-        {
-            _footerKey = null;
-            return;
-        }
-
-        // The remaining time enters through Format.DurationKey, so rebuilds follow that key rather
-        // than the raw seconds.
-        FooterKey key = new((int)reading.State, (int)reading.Drain, Format.DurationKey(reading.RemainingSeconds));
-
-        // The text is rebuilt only when the key changes.
-        if (_footerKey != key)
-        {
-            _footerKey = key;
-            (_footerText, _footerTone) = MissionText.ProbeLine(in reading);
-        }
     }
 
     /// <summary>
@@ -371,49 +255,6 @@ internal sealed class MissionSection
         {
             LogHelper.WarnOnce("mission-panel-draw", $"[DvMap] Mission panel draw failed: {ex}");
         }
-    }
-
-    private void DrawBodyRows(RouteSummary summary, RouteOptions options)
-    {
-        ImGui.Separator();
-        ConsoleWidgets.RegionHeader("MISSION".AsSpan());
-
-        // A matching route shows the positive mission line. If it does not match, the button
-        // appears when the goal is on the map; otherwise the note appears.
-        if (_context.Goal is { } goal)
-        {
-            if (IsMissionRoute)
-            {
-                ConsoleUi.StatusText(MissionLine(in goal), StatusTone.Positive);
-            }
-            else if (_context.GoalOnMap)
-            {
-                DrawMissionRouteButton();
-            }
-            else
-            {
-                ConsoleUi.StatusText(NoteText(in goal), StatusTone.Muted);
-            }
-        }
-
-        if (_interstellar)
-        {
-            // The checkbox writes straight into options.ShowReturnTrip through the ref.
-            if (ConsoleUi.CheckboxRow("RETURN TRIP".AsSpan(), "DvmMissionReturn".AsSpan(), ref options.ShowReturnTrip))
-            {
-                OptionsChanged = true;
-            }
-
-            ConsoleWidgets.ItemTooltip(ReturnTooltip.AsSpan());
-        }
-
-        // A cruise below the floor cannot be a stock mission.
-        if (_interstellar && !_inTransit && _cruiseC < 0.001)
-        {
-            ConsoleUi.StatusText(SlowCruiseText, StatusTone.Muted);
-        }
-
-        DrawHandoffRows(summary, options);
     }
 
     private void DrawMissionRouteButton()
@@ -502,7 +343,7 @@ internal sealed class MissionSection
         if (ConsoleWidgets.Button((PlannerHandoff.PlannerOpen()
             ? "CLOSE MISSION PLANNER" : "OPEN MISSION PLANNER").AsSpan()))
         {
-            _request = new HandoffRequest(HandoffAction.OpenPlanner, host, default, false);
+            _request = new HandoffRequest(HandoffAction.TogglePlanner, host, default, false);
         }
 
         ConsoleWidgets.ItemTooltip(PlannerTooltip.AsSpan());
@@ -514,42 +355,6 @@ internal sealed class MissionSection
     /// </summary>
     private static int WriteTooltipIndex(bool inEditor, bool fromHere, bool lowOrbit)
         => (inEditor ? 4 : 0) + (fromHere ? 2 : 0) + (lowOrbit ? 1 : 0);
-
-    public void DrawFooterLine()
-    {
-        if (!HasFooterLine)
-        {
-            return;
-        }
-
-        // The font is pushed before the coloured text and popped after it, so the tooltip attaches
-        // to that text item.
-        ConsoleStyle.PushValueFont();
-
-        switch (_footerTone)
-        {
-            case MissionTone.Positive:
-                ImGui.TextColored(ConsoleStyle.Positive, _footerText);
-                break;
-
-            case MissionTone.Pending:
-                ImGui.TextColored(ConsoleStyle.Pending, _footerText);
-                break;
-
-            case MissionTone.Danger:
-                ImGui.TextColored(ConsoleStyle.Danger, _footerText);
-                break;
-
-            // Any tone other than the three listed is drawn muted.
-            default:
-                ImGui.TextColored(ConsoleStyle.TextMuted, _footerText);
-                break;
-        }
-
-        ConsoleStyle.PopFont();
-
-        ConsoleWidgets.ItemTooltip(ProbeTooltip.AsSpan());
-    }
 
     private string MissionLine(in MissionRouteGoal goal)
     {
