@@ -34,8 +34,8 @@ namespace DeltaVMap.Mission
                 // Unknown.
                 if (!ChainIsBound(l) || !ChainIsBound(d)) return MissionTimes.Unknown;
 
-                MissionArrival game = MissionReader.ToGame(arrival);
-                MissionTrip trip = returnTrip ? MissionTrip.ReturnTrip : MissionTrip.NormalTrip;
+                VehicleMissionArrival game = MissionReader.ToGame(arrival);
+                VehicleMissionTrip trip = returnTrip ? VehicleMissionTrip.Return : VehicleMissionTrip.OneWay;
                 MissionLegs legs;
                 if (interstellar)
                 {

@@ -53,27 +53,27 @@ namespace DeltaVMap.Mission
                     // History is synced before the plan changes and marked after, so the change
                     // lands as one SetMission step.
                     VehicleEditor.SyncHistoryBeforeEditFor(tree);
-                    MissionPlan mission = tree.Mission ?? new MissionPlan();
+                    VehicleMissionPlan mission = tree.VehicleMission ?? new VehicleMissionPlan();
                     mission.Destination = plan.Destination == MissionGoal.LowOrbit
-                        ? MissionDestination.Orbiter : MissionDestination.Lagrange;
+                        ? VehicleMissionDestination.LowOrbit : VehicleMissionDestination.Body;
                     mission.BodyId = plan.BodyId;
                     WritePlan(mission, in plan);
                     // Writing a stock destination clears the custom flag.
                     mission.Custom = false;
-                    tree.Mission = mission;
+                    tree.VehicleMission = mission;
                     VehicleEditor.MarkHistoryStepFor(tree, EditorHistoryAction.SetMission);
                     tree.HasUnsavedChanges = true; // the SetMission step alone will not dirty the vehicle
                 }
                 else
                 {
-                    MissionPlan mission = tree.Mission ?? new MissionPlan();
+                    VehicleMissionPlan mission = tree.VehicleMission ?? new VehicleMissionPlan();
                     bool orbitOnly = plan.Destination == MissionGoal.LowOrbit;
                     // In flight, Retarget sets the destination. Low orbit passes no body id, and
                     // Orbiter is then forced below.
                     MissionTransfer.Retarget(mission, orbitOnly ? "" : plan.BodyId);
-                    if (orbitOnly) mission.Destination = MissionDestination.Orbiter;
+                    if (orbitOnly) mission.Destination = VehicleMissionDestination.LowOrbit;
                     WritePlan(mission, in plan);
-                    tree.Mission = mission;
+                    tree.VehicleMission = mission;
                 }
                 return true;
             }
@@ -84,10 +84,10 @@ namespace DeltaVMap.Mission
             }
         }
 
-        private static void WritePlan(MissionPlan mission, in MissionWrite plan)
+        private static void WritePlan(VehicleMissionPlan mission, in MissionWrite plan)
         {
             mission.Arrival = MissionReader.ToGame(plan.Arrival);
-            mission.Trip = plan.Return ? MissionTrip.ReturnTrip : MissionTrip.NormalTrip;
+            mission.Trip = plan.Return ? VehicleMissionTrip.Return : VehicleMissionTrip.OneWay;
             mission.Stay = new UniverseTime(plan.StaySeconds);
             // When the plan carries no cruise speed, the mission keeps its existing one.
             if (plan.CruiseSpeedC is double cruise) mission.CruiseSpeedC = cruise;

@@ -156,6 +156,27 @@ namespace DeltaVMap.Mission
             return null;
         }
 
+        /// <summary>
+        /// Sums the charge of every battery aboard, the draw of the consumers switched on and the
+        /// supply, and hands them to PowerMath.Forecast.
+        /// </summary>
+        private static (DrainKind, double) Balance(PartTree tree)
+        {
+            bool hasBattery = false;
+            double charge = 0.0, draw = 0.0, supply = 0.0;
+            foreach (Battery battery in tree.Modules.Get<Battery>())
+            {
+                hasBattery = true;
+                charge += battery.Charge;
+            }
+            foreach (PowerConsumer consumer in tree.Modules.Get<PowerConsumer>())
+                if (consumer.IsSwitchedOn())
+                    draw += consumer.Watts;
+            foreach (PowerSupply source in tree.Modules.Get<PowerSupply>())
+                supply += source.Watts;
+            return PowerMath.Forecast(hasBattery, charge, draw, supply);
+        }
+
         private static ProbeState Max(ProbeState a, ProbeState b)
             => a < b ? b : a;
     }

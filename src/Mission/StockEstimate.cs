@@ -242,19 +242,19 @@ namespace DeltaVMap.Mission
             var plan = new VehicleMissionPlan
             {
                 Destination = none
-                    ? VehicleMissionDestination.SameOrbit
-                    : VehicleMissionDestination.ChangeOrbit,
+                    ? VehicleMissionDestination.LowOrbit
+                    : VehicleMissionDestination.Body,
                 BodyId = none ? string.Empty : target.Id,
                 Arrival = MissionReader.ToGame(route.Arrival),
                 Trip = route.ReturnTrip
                     ? VehicleMissionTrip.Return
-                    : VehicleMissionTrip.Depart,
+                    : VehicleMissionTrip.OneWay,
                 Home = origin.Id,
             };
 
             // Interstellar trips are priced at the route's cruise
             // speed and need a finite one.
-            bool interstellar = VehicleMissionTiming.IsInterstellar(
+            bool interstellar = MissionTiming.IsInterstellar(
                 origin, target);
             if (interstellar)
             {
@@ -299,7 +299,7 @@ namespace DeltaVMap.Mission
                         VehicleMissionStarts.Classify(ref vesselFix);
                     // A flyby of the origin itself is only priced when the vessel is already on a
                     // flyby.
-                    if (start.Status != VehicleMissionSnapshotStatus.Known
+                    if (start.Status != VehicleMissionSnapshotStatus.Ok
                         || (same
                             && route.Arrival == RouteArrival.Flyby
                             && start.Situation
