@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using KSA;
 
 namespace DeltaVMap.Mission;
 

@@ -1,6 +1,6 @@
 using KSA;
 
-namespace DeltaVMap.Mission;
+namespace DeltaVMap.Render;
 
 /// <summary>The game's stock transfer planner, opened on its Hohmann plan.</summary>
 internal static class StockPlannerBridge
