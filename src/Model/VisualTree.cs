@@ -12,13 +12,15 @@ internal sealed class VisualTree
 {
     private readonly List<StateNode> _nodes = [];
 
-    /// <summary>Every body of every system: its low orbit and intercept, and the surface of a body that has one.</summary>
+    /// <summary>Every body of every system but one with no orbit: its low orbit and intercept, and the surface of a body that has one.</summary>
     internal VisualTree(IEnumerable<StellarSystem> systems)
     {
         foreach (StellarSystem system in systems)
         {
             foreach (Astronomical body in system.Bodies)
             {
+                // A body with no orbit has no place on the map to route to.
+                if (body is Celestial { Orbit: null }) continue;
                 if (body is not StellarBody) _nodes.Add(new StateNode(body, StateKind.Surface));
                 _nodes.Add(new StateNode(body, StateKind.LowOrbit));
                 _nodes.Add(new StateNode(body, StateKind.Intercept));
