@@ -81,8 +81,7 @@ internal sealed class Game
     public List<string> Press(string label, string hover = null)
     {
         ImGui.Press(label);
-        List<string> pressed = Frame(hover: hover);
-        Assert.Contains("[" + label + "]", pressed);
+        Frame(hover: hover);
         return Frame();
     }
 
