@@ -164,3 +164,121 @@ public class FooterTests
         Assert.DoesNotContain(game.Frame(hover: "Mars"), line => line.StartsWith("PROBE") || line.StartsWith("SUPPLIES"));
     }
 }
+
+public class MissionWriteTests
+{
+    [Fact]
+    public void SetAsMissionWritesTheRouteThatThenReadsAsTheMissions()
+    {
+        var game = new Game();
+        Vehicle lander = game.Lander(Game.Plan("Moon", VehicleMissionTrip.Return, VehicleMissionArrival.Land));
+        game.Frame(toggled: true);
+        game.Frame(hover: "Mars");
+        Brutal.ImGuiApi.ImGui.SetInput("##DvmStay", 30);
+        game.Frame();
+
+        List<string> after = game.Press("SET AS MISSION");
+        VehicleMissionPlan plan = lander.Parts.VehicleMission;
+        Assert.Equal((VehicleMissionDestination.Body, "Mars", VehicleMissionArrival.Orbit, VehicleMissionTrip.Return, 30 * 86400d),
+            (plan.Destination, plan.BodyId, plan.Arrival, plan.Trip, plan.Stay.Seconds()));
+        Assert.Contains("THE VESSEL'S MISSION: MARS, ORBIT, RETURN", after);
+        Assert.DoesNotContain("[SET AS MISSION]", after);
+    }
+
+    [Fact]
+    public void InTheEditorTheWriteIsOneUndoStep()
+    {
+        var game = new Game();
+        var editor = new VehicleEditor();
+        editor.EditingSpace.Parts.Add(new Part());
+        editor.EditingSpace.Parts.VehicleMission = Game.Plan("Moon");
+        Program.Editor = editor;
+        game.Frame(toggled: true);
+        game.Frame(hover: "Mars");
+
+        game.Press("SET AS MISSION");
+        Assert.Equal("Mars", editor.EditingSpace.Parts.VehicleMission.BodyId);
+        Assert.Equal("Moon", Assert.Single(VehicleEditor.History).Before.BodyId);
+        Assert.True(editor.EditingSpace.Parts.HasUnsavedChanges);
+    }
+
+    [Theory]
+    [InlineData("Sun", "STOCK MISSIONS CANNOT TARGET THE HOME STAR")]
+    [InlineData("Comet", "STOCK MISSIONS CANNOT TARGET A BODY ON AN OPEN ORBIT")]
+    public void ATargetTheMissionCannotTakeShowsWhyInsteadOfTheWrite(string body, string refusal)
+    {
+        var game = new Game();
+        Universe.CurrentSystem.Bodies.Add(new Celestial { Id = "Comet", Mu = 1e9, MeanRadius = 5e3, Parent = game.Sun, Orbit = new Orbit(-1e11, 1.2) });
+        game.Lander(Game.Plan("Moon"));
+        game.Frame(toggled: true);
+        List<string> lines = game.Frame(hover: body);
+
+        Assert.Contains(refusal, lines);
+        Assert.DoesNotContain("[SET AS MISSION]", lines);
+    }
+}
+
+public class PlannerHandoffTests
+{
+    [Fact]
+    public void ReplaceMissionWritesThePlanFromHereAndOpensThePlanner()
+    {
+        var game = new Game();
+        Vehicle lander = game.Lander(Game.Plan("Moon", VehicleMissionTrip.Return, VehicleMissionArrival.Land));
+        game.Frame(toggled: true);
+        game.Frame(hover: "Mars");
+
+        List<string> after = game.Press("REPLACE MISSION");
+        VehicleMissionPlan plan = lander.Parts.VehicleMission;
+        Assert.True(VehicleMissionPlannerWindow.IsOpen);
+        Assert.Equal(("Mars", "Earth", VehicleMissionStartSituation.Orbit), (plan.BodyId, plan.Start.Body, plan.Start.Situation));
+        Assert.Equal("Transfer Mars, Orbit Mars, Stay Mars, Transfer Earth, Land Earth",
+            string.Join(", ", plan.Steps.Select(step => step.Kind + " " + step.Body)));
+        Assert.Contains("THE VESSEL'S MISSION: MARS, ORBIT, RETURN", after);
+        Assert.Contains("[CLOSE MISSION PLANNER]", after);
+    }
+
+    [Fact]
+    public void AddAsStopPutsTheBodyBeforeTheTripHome()
+    {
+        var game = new Game();
+        Vehicle lander = game.Lander(Game.Plan("Moon", VehicleMissionTrip.Return, VehicleMissionArrival.Land));
+        game.Frame(toggled: true);
+        game.Frame(hover: "Mars");
+
+        game.Press("ADD AS STOP");
+        Assert.True(VehicleMissionPlannerWindow.IsOpen);
+        Assert.Equal("Transfer Moon, Land Moon, Stay Moon, Transfer Mars, Orbit Mars, Stay Mars, Transfer Earth, Land Earth",
+            string.Join(", ", lander.Parts.VehicleMission.Steps.Select(step => step.Kind + " " + step.Body)));
+    }
+
+    [Fact]
+    public void ThePlannerButtonOpensAndClosesTheStockPlanner()
+    {
+        var game = new Game();
+        game.Lander(Game.Plan("Moon"));
+        game.Frame(toggled: true);
+
+        Assert.Contains("[CLOSE MISSION PLANNER]", game.Press("OPEN MISSION PLANNER"));
+        Assert.True(VehicleMissionPlannerWindow.IsOpen);
+        Assert.Contains("[OPEN MISSION PLANNER]", game.Press("CLOSE MISSION PLANNER"));
+        Assert.False(VehicleMissionPlannerWindow.IsOpen);
+    }
+
+    [Fact]
+    public void TheHandoffIsRefusedForTheHomeBodyFromElsewhereAndForAnEditedPlan()
+    {
+        var game = new Game();
+        Vehicle probe = game.Probe();
+        probe.Parts.VehicleMission = Game.Plan("Moon");
+        game.Frame(toggled: true);
+        List<string> home = game.Frame(hover: "Earth");
+        Assert.Contains("REPLACE MISSION DOES NOT TAKE THE HOME BODY, A RETURN TRIP GOES THERE", home);
+        Assert.DoesNotContain("[REPLACE MISSION]", home);
+
+        probe.Parts.VehicleMission.Edited = true;
+        List<string> edited = game.Frame(hover: "Mars");
+        Assert.DoesNotContain("[REPLACE MISSION]", edited);
+        Assert.Contains("[ADD AS STOP]", edited);
+    }
+}
