@@ -282,3 +282,81 @@ public class PlannerHandoffTests
         Assert.Contains("[ADD AS STOP]", edited);
     }
 }
+
+public class StockEstimateTests
+{
+    [Fact]
+    public void TheEstimateSaysByHowMuchTheStagesFallShort()
+    {
+        var game = new Game();
+        game.Lander(Game.Plan("Moon", VehicleMissionTrip.Return, VehicleMissionArrival.Land));
+        List<string> lines = game.Frame(toggled: true);
+
+        Assert.Equal("SHORT BY ~7,595 M/S", Game.After(lines, "MISSION PLANNER ESTIMATE ~12,389 M/S"));
+    }
+
+    [Fact]
+    public void ACraftWithEnoughGetsTheEstimateAlone()
+    {
+        var game = new Game();
+        game.Lander(Game.Plan("Moon"));
+        List<string> lines = game.Frame(toggled: true);
+
+        Assert.Contains("MISSION PLANNER ESTIMATE ~4,300 M/S", lines);
+        Assert.DoesNotContain(lines, line => line.StartsWith("SHORT BY"));
+    }
+
+    [Fact]
+    public void AVesselOnItsWayOutOfTheSystemHasNoEstimate()
+    {
+        var game = new Game();
+        Vehicle lander = game.Lander(Game.Plan("Moon"));
+        lander.Parent = game.Sun;
+        lander.Orbit = new Orbit(-1e12, 1.5);
+        game.Frame(toggled: true);
+
+        List<string> far = game.Frame(hover: "ProximaB");
+        Assert.Contains("MISSION", far);
+        Assert.DoesNotContain(far, line => line.StartsWith("MISSION PLANNER ESTIMATE"));
+    }
+}
+
+public class StockPlannerButtonTests
+{
+    [Fact]
+    public void TheButtonOpensTheStockTransferPlannerOnTheTarget()
+    {
+        var game = new Game();
+        game.Lander(Game.Plan("Moon"));
+        game.Frame(toggled: true);
+        List<string> mars = game.Frame(hover: "Mars");
+        Assert.Equal("Opens on the Hohmann plan to Mars.", Game.After(mars, "[OPEN STOCK TRANSFER PLANNER]"));
+
+        game.Press("OPEN STOCK TRANSFER PLANNER");
+        Assert.True(TransferPlannerWindow.IsOpen);
+        Assert.Same(game.Mars, TransferPlannerWindow.Target);
+    }
+
+    [Fact]
+    public void ATargetStockDoesNotListGetsTheOtherHint()
+    {
+        var game = new Game();
+        game.Probe();
+        game.Frame(toggled: true);
+
+        Assert.Equal("Opens on the Hohmann plan. Stock does not list Moon from this orbit, pick the destination there.",
+            Game.After(game.Frame(hover: "Moon"), "[OPEN STOCK TRANSFER PLANNER]"));
+    }
+
+    [Fact]
+    public void NoButtonForTheBodyTheVesselOrbitsNorInTheEditor()
+    {
+        var game = new Game();
+        game.Lander(Game.Plan("Moon"));
+        game.Frame(toggled: true);
+        Assert.DoesNotContain("[OPEN STOCK TRANSFER PLANNER]", game.Frame(hover: "Earth"));
+
+        Program.Editor = new VehicleEditor();
+        Assert.DoesNotContain("[OPEN STOCK TRANSFER PLANNER]", game.Frame(hover: "Mars"));
+    }
+}
