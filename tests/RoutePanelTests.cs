@@ -59,6 +59,7 @@ public class MissionReadTests
         Assert.DoesNotContain(mars, line => line.StartsWith("THE ") || line == "[MISSION ROUTE]");
         Assert.Contains("STAY AT DESTINATION 1.0", mars);
         Assert.Contains("[SET AS MISSION]", mars);
+        Assert.DoesNotContain("[ADD AS STOP]", mars);
     }
 
     [Fact]
