@@ -355,6 +355,8 @@ namespace DeltaVMap.Mission
                 return (DrainKind.NoBattery, 0d);
             }
             double netDraw = drawWatts - supplyWatts;
+            // Surplus supply wins over an empty battery. For example, 3600 J at a net 2 W drains
+            // in 1800 s.
             if (netDraw <= 0d)
             {
                 return (DrainKind.None, double.PositiveInfinity);

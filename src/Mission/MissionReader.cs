@@ -30,6 +30,7 @@ internal static class MissionReader
     /// Returns null when the tree has no mission, or when reading it throws; the exception is
     /// logged through WarnOnce under a fixed key and is not rethrown.
     /// </summary>
+    // Null when there is nothing to read — a tree with no plan, or a failed read.
     internal static MissionSnapshot? Read(PartTree tree)
     {
         try

@@ -10,17 +10,29 @@ using System;
 
 namespace DeltaVMap.Mission;
 
+/// <summary>
+/// Derives a mission's map route, and the writes a destination pick makes,
+/// as plain values and pure logic.
+/// </summary>
 internal static class MissionRoutes
 {
     /// <summary>
     /// Bounds that PlanFor clamps a chosen interstellar cruise speed into.
     /// </summary>
     public const double MinCruiseSpeedC = 0.001;
+    /// <summary>The highest cruise speed a plan carries, as a fraction of c: just under 0.9</summary>
     public const double MaxCruiseSpeedC = 0.8999999999999999d;
 
 	/// <summary>One day: the stay used when the given one is not a finite number</summary>
 	public const double DefaultStaySeconds = 86400.0;
 
+    /// <summary>
+    /// The route the MAP shows for this mission. Null for no mission, a Custom
+    /// route or a completed one. A return trip that has arrived heads home to
+    /// the home body's orbit (null without a home body); a low-orbit mission
+    /// aims at the home body's orbit; otherwise the destination body, at the
+    /// end matching its arrival (Flyby, Surface for a landing, else Orbit).
+    /// </summary>
     public static MissionRouteGoal? DefaultRoute(MissionSnapshot? mission, string homeBodyId)
     {
         if (mission is not { } goal)
@@ -42,6 +54,7 @@ internal static class MissionRoutes
             return null;
         }
 
+        // A return trip that's at its destination is now on its way home.
         if (goal.Arrived
             && goal.Return)
         {
@@ -54,6 +67,9 @@ internal static class MissionRoutes
                 : new MissionRouteGoal(bodyId, RouteEnd.Orbit, false, true);
         }
 
+        // This test must come after the arrived-return check. An arrived low-orbit return mission
+        // therefore gets the way-home goal with Return false, not the outbound home-orbit goal
+        // with Return true.
         if (goal.Destination == MissionGoal.LowOrbit)
         {
             // Uses the same fallback as the return case, but keeps the mission's Return flag and
@@ -65,11 +81,14 @@ internal static class MissionRoutes
                 : new MissionRouteGoal(bodyId, RouteEnd.Orbit, goal.Return, false);
         }
 
+        // A Body mission without a body id has nowhere to aim, so no route is shown rather than a
+        // goal with an empty id.
         if (string.IsNullOrEmpty(goal.BodyId))
         {
             return null;
         }
 
+        // The end at the destination follows how the mission arrives there.
         // Land maps to Surface and Flyby to Flyby, and every other arrival becomes Orbit, the
         // reverse of ArrivalOf.
         var end = goal.Arrival switch
@@ -79,6 +98,7 @@ internal static class MissionRoutes
             _ => RouteEnd.Orbit,
         };
 
+        // This is the outbound leg, so WayHome stays false even when Return is set.
         return new MissionRouteGoal(goal.BodyId, end, goal.Return, false);
     }
 
@@ -104,6 +124,7 @@ internal static class MissionRoutes
         };
     }
 
+    /// <summary>The arrival a map <see cref="RouteEnd"/> stands for (Orbit and unknown → Orbit)</summary>
     public static RouteArrival ArrivalOf(RouteEnd end) => end switch
     {
         RouteEnd.Surface => RouteArrival.Land,
@@ -111,6 +132,11 @@ internal static class MissionRoutes
         _ => RouteArrival.Orbit,
     };
 
+    /// <summary>
+    /// True when the MAP shows the mission's own route: the goal's body and trip
+    /// direction, at the end the map shows for the goal (or the goal's own end
+    /// when the map shows none).
+    /// </summary>
     public static bool IsMissionRoute(
         MissionRouteGoal? goal,
         RouteEnd? goalEndOnMap,
@@ -131,6 +157,7 @@ internal static class MissionRoutes
             && end == (goalEndOnMap ?? mission.End);
     }
 
+    /// <summary>The key read back from the mission's inputs</summary>
     public static MissionKey KeyOf(object tree, MissionSnapshot? mission)
     {
         if (mission is not { } goal)
@@ -151,6 +178,14 @@ internal static class MissionRoutes
     /// yet selected opens with the mission, and once an identity change is settled, do not
     /// overwrite another tab's selection.
     /// </summary>
+    /// <remarks>
+    /// Whether the current mission adopts the map this update: only with life
+    /// support on; for a completed mission only when the selection came from the
+    /// mission; on opening with nothing chosen; when the same tree's mission
+    /// changes its destination, body, arrival, return or custom flag; or when
+    /// the tree, arrival or completion changes and the selection is the
+    /// mission's own (or there is none).
+    /// </remarks>
     public static bool ShouldApply(
         MissionKey? previous,
         MissionKey current,
@@ -169,9 +204,11 @@ internal static class MissionRoutes
         if (current.Completed)
         {
             // A completed mission only moves a selection that came from the mission itself.
+            // A completed mission only re-aims a selection it made itself.
             return hasSelection && selectionFromMission;
         }
 
+        // Opening with nothing chosen seeds the mission route.
         if (opening && !hasSelection)
         {
             return true;
@@ -191,6 +228,7 @@ internal static class MissionRoutes
         bool sameMission = before.Tree == current.Tree;
         // StepsHash counts only when both keys have one, so a table appearing or vanishing is not
         // a goal change; ReturnBodyId, LowOrbitBodyId and Edited play no part here.
+        // The same tree's mission changed what it is aiming at.
         bool goalChanged =
             before.Destination != current.Destination || !string.Equals(before.BodyId, current.BodyId, StringComparison.Ordinal)
             || before.Arrival != current.Arrival || before.Return != current.Return
@@ -200,6 +238,7 @@ internal static class MissionRoutes
         // Example: same tree, DoneSteps going from 2 to 3 with the goal unchanged, and a selection
         // the player made: the progress change alone is not applied, whereas with no selection or
         // a mission-made one it is.
+        // A new tree or a state change, leaving a player's own pick alone.
         return (sameMission && goalChanged) || ((!sameMission
             || before.Arrived != current.Arrived
             || before.DoneSteps != current.DoneSteps
@@ -240,8 +279,9 @@ internal static class MissionRoutes
     }
 
 	/// <summary>
-	/// The mission write SET AS MISSION makes for its target: the home body is
-	/// the stock low-orbit mission; any other body a body trip with
+	/// What a click on the destination picker writes. A target equal to
+	/// <paramref name="homeBodyId"/> is the low-orbit destination with the
+	/// return toggle and no cruise speed; any other target is a Body trip with
 	/// the picked end's arrival, the return toggle and, when interstellar, the
 	/// clamped cruise speed. The stay is always normalized and written.
 	/// </summary>

@@ -13,6 +13,10 @@ using KSA;
 namespace DeltaVMap.Mission;
 
 /// <summary>Identity of a mission for change detection and banner redraws.</summary>
+/// <remarks>
+/// The mission's identity for <see cref="MissionRoutes.ShouldApply"/>: its
+/// tree, its route inputs, and its Arrived and Completed states.
+/// </remarks>
 internal readonly record struct MissionKey(
     object Tree,
     MissionGoal Destination,

@@ -233,6 +233,8 @@ internal static class MissionText
     /// </summary>
     public static (string Text, MissionTone Tone) ProbeLine(in ProbeReading reading, double? missionSeconds = null)
     {
+        // Core states take precedence over battery drain, so a failed core reads as failed
+        // even with full batteries. States not listed here fall through to the drain checks.
         // The core's state is checked before its battery. States not listed here fall through to
         // the drain checks.
         switch (reading.State)
@@ -259,10 +261,14 @@ internal static class MissionText
                 return ("PROBE CORE HAS NO BATTERY, IT LIVES ON ITS POWER SUPPLY", MissionTone.Pending);
         }
         // An infinite remaining time counts the same as no drain.
+        // Forecast returns positive infinity when supply covers draw, and that value must not
+        // reach Format.Duration.
         if (reading.Drain == DrainKind.None || double.IsPositiveInfinity(reading.RemainingSeconds))
         {
             return ("PROBE POWER NOT DRAINING", MissionTone.Good);
         }
+        // With 36000 J stored and a 10 W net draw, RemainingSeconds is 3600 and that is what
+        // gets formatted here.
         string line = $"PROBE POWER LASTS {Format.Duration(reading.RemainingSeconds)}";
         if (missionSeconds is not { } seconds)
         {
@@ -283,20 +289,24 @@ internal static class MissionText
         _ => "FOOD",
     };
 
-    /// <summary>
+    /// <summary>The one-line route summary both panels show next to the times.</summary>
+    /// <remarks>
     /// Precedence is WayHome, then low orbit, then stop numbering, then plain arrival and trip.
     /// For body "moon" with Land arrival, stop 2 of 3 gives "MOON, LAND, STOP 2 OF 3", while a
     /// stop count of 1 gives "MOON, LAND, ONE WAY".
-    /// </summary>
+    /// </remarks>
     public static string Summary(in MissionRouteGoal goal, RouteArrival arrival, bool lowOrbit, int stopNumber = 0, int stopCount = 0)
     {
         // A null BodyId becomes an empty name, so the text still builds.
+        // A missing body id prints as an empty name rather than throwing.
         string body = (goal.BodyId ?? "").ToUpperInvariant();
+        // The way home ignores the trip kind, the low orbit flag and the arrival.
         if (goal.WayHome)
         {
             return "BACK TO " + body;
         }
         string trip = goal.Return ? "RETURN" : "ONE WAY";
+        // Low orbit replaces the arrival word.
         if (lowOrbit)
         {
             return body + " LOW ORBIT, " + trip;

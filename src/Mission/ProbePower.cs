@@ -25,6 +25,9 @@ namespace DeltaVMap.Mission
 
         private static ProbeReading? _reading;
 
+        /// <summary>
+        /// Negative infinity makes the first read always compute.
+        /// </summary>
         private static double _lastComputeTime = double.NegativeInfinity;
 
         internal static ProbeReading? Read(Vehicle vehicle)
@@ -34,6 +37,7 @@ namespace DeltaVMap.Mission
                 PartTree tree = vehicle.Parts;
                 bool sameTree = ReferenceEquals(tree, _tree);
                 double now = Program.GetPlayerTime();
+                // Player time moving backwards also forces a recompute.
                 bool stale = now - _lastComputeTime >= RecomputeIntervalSeconds
                     // a clock that ran backward also counts as stale
                     || now < _lastComputeTime;
@@ -70,6 +74,7 @@ namespace DeltaVMap.Mission
                     ProbeState.None, DrainKind.NotDraining, 0.0);
 
             // Zones are prepared before the loop looks each control's part up in them.
+            // Zones must exist before FindZone below.
             tree.EnsureHabitatZones();
 
             ProbeState state = ProbeState.None;
@@ -78,6 +83,7 @@ namespace DeltaVMap.Mission
             foreach (Control control in tree.Modules.Get<Control>())
             {
                 // Controls inside a habitat zone are not counted here.
+                // A control whose part is in a habitat zone does not count as a probe.
                 if (HabitatZone.FindZone(tree, control.Parent) != null)
                     continue;
 
@@ -86,6 +92,8 @@ namespace DeltaVMap.Mission
                 {
                     // Nothing switchable draws on this part: it reads
                     // powered with nothing to balance.
+                    // A control with no switchable consumer counts as powered. Its reading reports
+                    // NotDraining with infinite time.
                     state = Max(state, ProbeState.Powered);
                     costless = true;
                 }
@@ -93,10 +101,12 @@ namespace DeltaVMap.Mission
                 {
                     // With several controls, Max keeps whichever state has the greater ProbeState
                     // value.
+                    // The reading is the greatest ProbeState by enum order across all probe controls.
                     state = Max(state, StateOf(consumer));
                 }
             }
 
+            // A drain forecast is made only when the result is Powered.
             // A drain and fill time are only worked out for a combined Powered state; every other
             // state reports zero.
             if (state != ProbeState.Powered)

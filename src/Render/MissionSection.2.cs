@@ -61,6 +61,7 @@ internal sealed partial class MissionSection
     };
 
     // Shown when the cruise is below the slowest one a mission plans.
+    // Invariant format, so the decimal point stays a point on a comma locale.
     private static readonly string SlowCruiseText = FormattableString.Invariant(
         $"MISSION TIME AT {0.001} C, THE SLOWEST CRUISE A STOCK MISSION PLANS");
 
@@ -119,6 +120,10 @@ internal sealed partial class MissionSection
         return MissionWriter.Write(host, plan);
     }
 
+    /// <summary>
+    /// _interstellar and _cruiseC are left as they are, but ClearRoute hides the rows and the next
+    /// UpdateRoute rewrites both.
+    /// </summary>
     public void Update(
         RouteSummary? summary,
         RouteOptions? options,
@@ -127,6 +132,8 @@ internal sealed partial class MissionSection
     {
         // These clear every frame, so a request made while drawing must be taken between the draw
         // and the next Update, or it is lost.
+        // Last cycle's requests and flags are dropped before anything else. Options and context
+        // are stored even for an empty route, so DrawNoRoute can still use the context.
         MissionRouteRequested = false;
         _writeRequest = null;
         _request = null;
@@ -140,6 +147,7 @@ internal sealed partial class MissionSection
             // route is shown.
             SeedStay(context);
 
+            // A null summary and an empty one both clear the route rows.
             if (summary is null || summary.IsEmpty)
             {
                 ClearRoute();
@@ -172,11 +180,15 @@ internal sealed partial class MissionSection
         _inTransit = summary.Interstellar?.InTransit == true;
         _end = MissionRouteResolver.EndOf(summary.Target.Kind);
         // The cruise speed over the speed of light in m/s.
+        // Dividing by the speed of light in metres per second gives a fraction of c; 29979245.8
+        // m/s gives 0.1.
         _cruiseC = _interstellar && leg is not null
             ? leg.CurrentCruiseSpeed / 299792458d
             : double.NaN;
 
         bool isHome = context.Goal?.WayHome == true;
+        // The route counts as the mission's only when goal, body, end and return trip match and
+        // the cruise speed matches too.
         // The route counts as the mission only when its body, end and return box match the goal
         // and the cruise matches too.
         IsMissionRoute = MissionRoutes.IsMissionRoute(
@@ -246,6 +258,9 @@ internal sealed partial class MissionSection
         _staySeconds = MissionRoutes.NormalizeStay(context.Mission?.StaySeconds ?? double.NaN);
     }
 
+    /// <summary>
+    /// _context and _options are kept, so DrawNoRoute still has the mission goal and host.
+    /// </summary>
     private void ClearRoute()
     {
         _shown = false;
@@ -290,6 +305,7 @@ internal sealed partial class MissionSection
         }
 
         // Only an uncrewed vessel in flight gets the power line.
+        // The probe power line is shown in flight only, for an uncrewed vessel with a power reading.
         if (!host.InEditor && host.Vehicle is { } vehicle && IsUncrewed(vehicle)
             && ProbePower.Read(vehicle) is { State: not ProbeState.None } power)
         {
@@ -297,9 +313,12 @@ internal sealed partial class MissionSection
             double? charge = _times.Status == MissionTimesStatus.Planned ? _times.TotalSeconds : null;
             // With no planned mission time long.MaxValue stands for it in the key, so a plan
             // appearing or going rebuilds the line.
+            // The remaining time enters through Format.DurationKey, so rebuilds follow that key rather
+            // than the raw seconds.
             var key = new FooterKey(FooterKind.Probe, (byte) power.State, (byte) power.Drain,
                 Format.DurationKey(power.RemainingSeconds), charge is { } set ? Format.DurationKey(set) : long.MaxValue,
                 0, 0);
+            // The text is rebuilt only when the key changes.
             if (_footerKey != key)
             {
                 var lines = MissionText.ProbeLine(power, charge);
@@ -326,6 +345,8 @@ internal sealed partial class MissionSection
         ImGui.Separator();
         ConsoleWidgets.RegionHeader("MISSION");
 
+        // A matching route shows the positive mission line. If it does not match, the button
+        // appears when the goal is on the map; otherwise the note appears.
         if (_context.Goal is { } goal)
         {
             if (IsMissionRoute)
@@ -344,6 +365,7 @@ internal sealed partial class MissionSection
 
         if (_interstellar)
         {
+            // The checkbox writes straight into options.ShowReturnTrip through the ref.
             // Writes straight into the shared options; OptionsChanged tells the caller, and the
             // next Update reads it into the timing key.
             if (ConsoleUi.CheckboxRow("RETURN TRIP", "DvmMissionReturn", ref options.ShowReturnTrip))
@@ -360,6 +382,7 @@ internal sealed partial class MissionSection
             DrawStayRow();
         }
 
+        // A cruise below the floor cannot be a stock mission.
         // A NaN cruise compares false, so the note needs an interstellar leg with a cruise.
         if (_interstellar && !_inTransit && _cruiseC < 0.001)
         {
@@ -449,6 +472,8 @@ internal sealed partial class MissionSection
             return;
         }
 
+        // The font is pushed before the coloured text and popped after it, so the tooltip attaches
+        // to that text item.
         ConsoleStyle.PushValueFont();
         switch (_footerTone)
         {
@@ -462,6 +487,7 @@ internal sealed partial class MissionSection
                 ImGui.TextColored(ConsoleStyle.Danger, _footerText);
                 break;
             default:
+                // Any tone other than the three listed is drawn muted.
                 // Any other tone draws muted, as ToneOf maps it.
                 ImGui.TextColored(ConsoleStyle.TextMuted, _footerText);
                 break;

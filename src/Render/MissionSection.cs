@@ -25,6 +25,7 @@ internal sealed partial class MissionSection
     internal const bool ShowStockEstimate = true;
 
     // Relative tolerance within which the route's cruise speed counts as the mission's.
+    // The relative difference at which two cruise speeds still match.
     private const double CruiseMatchTolerance = 0.000001;
 
     /// <summary>
@@ -37,6 +38,7 @@ internal sealed partial class MissionSection
     /// <summary>
     /// True only after UpdateRoute; it gates DrawBody and HasFooterLine, and ClearRoute resets it.
     /// </summary>
+    // Whether a route is shown.
     private bool _shown;
     private bool _interstellar;
     private bool _inTransit;
@@ -48,6 +50,9 @@ internal sealed partial class MissionSection
     private HandoffOffer? _offer;
 
     // The cruise speed of the interstellar leg as a fraction of c.
+    /// <summary>
+    /// NaN means no interstellar cruise; it stays NaN when no leg is given.
+    /// </summary>
     private double _cruiseC = double.NaN;
 
     // The footer line below the mission rows, rebuilt only when its key changes.
@@ -59,6 +64,7 @@ internal sealed partial class MissionSection
     /// <summary>
     /// Any change in goal, arrival, low orbit flag or stop position rebuilds the mission line.
     /// </summary>
+    // What the mission line above the readout is built from.
     private readonly record struct MissionLineKey(
         MissionRouteGoal Goal,
         RouteArrival Arrival,
@@ -74,6 +80,7 @@ internal sealed partial class MissionSection
     }
 
     // The mission row and its note are cached and rebuilt only when their keys change.
+    // The line above the readout, rebuilt only when its key changes.
     private MissionLineKey? _missionLineKey;
     private string _missionLine = "";
     /// <summary>
@@ -143,14 +150,17 @@ internal sealed partial class MissionSection
     /// Set when the return trip checkbox changes, so the caller can react; each Update and Reset
     /// clears it.
     /// </summary>
+    // The return trip box was checked or unchecked.
     public bool OptionsChanged { get; private set; }
 
+    // The MISSION ROUTE button was pressed this frame.
     public bool MissionRouteRequested { get; private set; }
     /// <summary>
     /// The last button pressed in a draw overwrites any earlier request.
     /// </summary>
     private HandoffRequest? _request;
 
+    // A route is shown, and it is the vessel's mission.
     public bool IsMissionRoute { get; private set; }
 
     // Runs the handoff the last draw requested, once per request.
@@ -168,6 +178,9 @@ internal sealed partial class MissionSection
     }
 
     // An interstellar route only matches the mission when it cruises at the mission's speed.
+    // The cruise the edit reads against the mission: it matches with no
+    // interstellar route, a leg in transit, no mission, or no cruise on
+    // either side.
     private bool CruiseMatches(MissionSnapshot? mission)
     {
         // A route that is not interstellar, a leg already in transit, or no mission snapshot
@@ -186,8 +199,11 @@ internal sealed partial class MissionSection
         // Both speeds are clamped to the same range first, so values beyond a bound compare as the
         // bound: a route at 0.0005 and a mission at 0.001 both become 0.001 and match. The
         // tolerance is relative; at 0.5 c the difference may be up to 0.0000005.
+        // Both clamped to the range a mission plans, then compared to a
+        // relative tolerance.
         double route = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
         double missionCruise = Math.Clamp(snapshot.CruiseSpeedC, 0.001, 0.8999999999999999);
+        // The tolerance scales with the mission's speed: at 0.5 c two cruises match within 5e-7 c.
         return Math.Abs(route - missionCruise) <= CruiseMatchTolerance * missionCruise;
     }
 
@@ -197,6 +213,8 @@ internal sealed partial class MissionSection
     /// </summary>
     private static bool IsUncrewed(Vehicle vehicle)
     {
+        // Any seat with a kitten makes the vessel crewed; a vessel with no seats counts as
+        // uncrewed.
         foreach (IVASeat seat in vehicle.Crew)
         {
             if (seat.AssignedKittenHash != KeyHash.Zero)
@@ -220,10 +238,13 @@ internal sealed partial class MissionSection
             {
                 if (_context.GoalOnMap)
                 {
+                    // The mission block is what a route into the mission comes from,
+                    // so its button proposes the route.
                     DrawMissionRouteButton();
                 }
                 else
                 {
+                    // No route can reach the destination.
                     ConsoleUi.StatusText(NoteText(in goal), StatusTone.Muted);
                 }
             }
@@ -235,6 +256,8 @@ internal sealed partial class MissionSection
         }
         catch (Exception ex)
         {
+            // Isolated like the route: stock readouts and the fly button below
+            // keep drawing.
             LogHelper.WarnOnce("mission-panel-draw-none", $"[DvMap] Mission panel draw without a route failed: {ex}");
         }
     }
@@ -242,6 +265,8 @@ internal sealed partial class MissionSection
     public void DrawBody()
     {
         // Nothing is drawn until an Update has shown a non-empty route.
+        // Update leaves _summary and _options set whenever _shown is true; the checks cover draws
+        // before the first Update.
         if (!_shown || _summary is null || _options is null)
         {
             return;
@@ -253,10 +278,12 @@ internal sealed partial class MissionSection
         }
         catch (Exception ex)
         {
+            // Isolated: the fly button below still draws.
             LogHelper.WarnOnce("mission-panel-draw", $"[DvMap] Mission panel draw failed: {ex}");
         }
     }
 
+    // Asks the route panel to mark the route of the mission.
     private void DrawMissionRouteButton()
     {
         if (ConsoleWidgets.Button("MISSION ROUTE".AsSpan()))
@@ -356,6 +383,7 @@ internal sealed partial class MissionSection
     private static int WriteTooltipIndex(bool inEditor, bool fromHere, bool lowOrbit)
         => (inEditor ? 4 : 0) + (fromHere ? 2 : 0) + (lowOrbit ? 1 : 0);
 
+    // The line above the readout when the route is the vessel's own mission.
     private string MissionLine(in MissionRouteGoal goal)
     {
         MissionStepGoal? step = _context.Mission?.Steps;
@@ -383,12 +411,14 @@ internal sealed partial class MissionSection
 
     private string NoteText(in MissionRouteGoal goal)
     {
+        // A null body id keys and shows as an empty name.
         (string BodyId, bool Known) key = (goal.BodyId ?? "", _context.GoalBodyKnown);
         if (_noteKey != key)
         {
             _noteKey = key;
             string body = key.BodyId.ToUpperInvariant();
-            // Known means the body is in this system but the map has no route to it.
+            // A known body means it is in this system but the map has no route to it; otherwise
+            // the body is outside the system.
             _noteText = key.Known
                 ? $"THE MAP HAS NO ROUTE TO THE MISSION BODY {body}"
                 : $"THE MISSION GOES TO {body}, WHICH IS NOT IN THIS SYSTEM";

@@ -10,6 +10,9 @@ using KSA;
 
 namespace DeltaVMap.Render;
 
+/// <summary>
+/// Hands the panel's target to stock's own Hohmann planner.
+/// </summary>
 internal sealed class StockPlannerButton
 {
     /// <summary>
@@ -33,7 +36,8 @@ internal sealed class StockPlannerButton
 
             Vehicle? vehicle = ControlledCraft.VehicleWithParent();
             // Targets that are vehicles, are not orbiters, or are the body the vehicle orbits get
-            // no button.
+            // no button. Only orbiting bodies that are not vehicles go to the planner.
+            // The body the craft already orbits is not offered as a destination.
             if (vehicle == null || summary.Target.Body is Vehicle ||
                 summary.Target.Body is not IOrbiter || summary.Target.Body.Id == vehicle.Parent.Id)
             {
@@ -49,6 +53,8 @@ internal sealed class StockPlannerButton
 
             // When the Hohmann plan is not available, show setup guidance instead of the kept
             // hint.
+            // Without Hohmann support, the player picks the plan type by hand, and no hint is
+            // cached.
             if (!StockPlannerBridge.IsHohmannAvailable)
             {
                 ImGui.TextWrapped(
@@ -58,6 +64,8 @@ internal sealed class StockPlannerButton
             }
 
             IParentBody departureParent = vehicle.Parent;
+            // The hint is rebuilt only when the vehicle, parent or target changes, so
+            // IsHohmannTarget is not queried every frame.
             if (vehicle != _hintVehicle || departureParent != _hintParent || summary.Target.Body != _hintTarget)
             {
                 _hintVehicle = vehicle;
@@ -73,6 +81,7 @@ internal sealed class StockPlannerButton
         }
         catch (Exception e)
         {
+            // Draw runs every frame, so a repeating failure is logged once under this key.
             LogHelper.WarnOnce("stock-planner-button", $"[DvMap] Could not draw the stock planner button: {e.Message}");
         }
     }
