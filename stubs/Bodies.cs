@@ -114,6 +114,9 @@ internal static class Kepler
 {
     public const double LightSpeed = 299792458d;
 
+    /// <summary>The cruise speed in m/s, kept to the range a stock mission plans: 0.001 c to just under 0.9 c.</summary>
+    public static double Cruise(double speedC) => Math.Clamp(speedC, 0.001, 0.8999999999999999) * LightSpeed;
+
     public static double LowOrbitRadius(IParentBody body) =>
         body.MeanRadius + VehicleMissionSteps.LowOrbitAltitude(body);
 

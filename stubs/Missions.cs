@@ -99,7 +99,9 @@ public static class VehicleMissionSteps
             AddVisit(steps, steps.Count, plan.BodyId, plan.Arrival);
         if (plan.Destination != VehicleMissionDestination.None && plan.Trip == VehicleMissionTrip.Return)
         {
-            steps.Add(new(MissionStepKind.Transfer, home.Id));
+            // A low orbit mission comes down from its orbit: a trip home only when home is elsewhere.
+            if (plan.Destination != VehicleMissionDestination.LowOrbit || start != home.Id)
+                steps.Add(new(MissionStepKind.Transfer, home.Id));
             steps.Add(new(MissionStepKind.Land, home.Id));
         }
     }
@@ -277,7 +279,7 @@ public static class MissionTiming
     public static MissionLegs ComputeInterstellarLegs(IParentBody from, IParentBody to, VehicleMissionArrival arrival,
         VehicleMissionTrip trip, double stay, double cruiseSpeedC)
     {
-        double cruise = Math.Abs(Universe.SystemOf(from).Position - Universe.SystemOf(to).Position) / (cruiseSpeedC * Kepler.LightSpeed);
+        double cruise = Math.Abs(Universe.SystemOf(from).Position - Universe.SystemOf(to).Position) / Kepler.Cruise(cruiseSpeedC);
         if (trip == VehicleMissionTrip.OneWay)
             return MissionLegs.FromSeconds(MissionLegsStatus.OK, cruise, arrival == VehicleMissionArrival.Flyby ? 0 : stay, 0, 0);
         return arrival == VehicleMissionArrival.Flyby
@@ -368,7 +370,7 @@ public static class VehicleMissionDeltaV
                     grounded = false;
                     if (MissionTiming.IsInterstellar(at, body))
                     {
-                        needed += 2 * inputs.CruiseSpeedC * Kepler.LightSpeed;
+                        needed += 2 * Kepler.Cruise(inputs.CruiseSpeedC);
                         vinf = 0;
                     }
                     else if (Kepler.Pair(at, body) is var (centre, r1, r2, a, b) && at != body)
@@ -402,11 +404,11 @@ public static class VehicleMissionDeltaV
     private static double Ascent(IParentBody body) =>
         Kepler.Circular(body, Kepler.LowOrbitRadius(body)) * (1.1 + 0.1 * Pressure(body) / SeaLevel);
 
-    /// <summary>The burn in low orbit that leaves (or captures) with this excess speed.</summary>
+    /// <summary>The burn in low orbit that leaves (or captures) with this excess speed; none without it.</summary>
     private static double Oberth(IParentBody body, double vinf)
     {
         double r = Kepler.LowOrbitRadius(body);
-        return Math.Sqrt(vinf * vinf + 2 * Kepler.Mu(body) / r) - Math.Sqrt(Kepler.Mu(body) / r);
+        return vinf == 0 ? 0 : Math.Sqrt(vinf * vinf + 2 * Kepler.Mu(body) / r) - Math.Sqrt(Kepler.Mu(body) / r);
     }
 
     /// <summary>The stages' delta-v, the first at its exhaust speed in the launch body's air.</summary>

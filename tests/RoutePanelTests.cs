@@ -17,6 +17,10 @@ public class RoutePanelTests
 
         Assert.Contains("THE VESSEL'S MISSION: MOON, LAND, RETURN", game.Press("MISSION ROUTE"));
         Assert.Same(game.Moon, game.Panel.Summary.Target.Body);
+
+        game = new Game();
+        game.Lander(new VehicleMissionPlan { Destination = VehicleMissionDestination.LowOrbit, Trip = VehicleMissionTrip.Return, Home = "Earth" });
+        Assert.Contains("THE VESSEL'S MISSION: EARTH LOW ORBIT, RETURN", game.Frame(toggled: true));
     }
 
     [Fact]
