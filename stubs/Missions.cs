@@ -116,6 +116,9 @@ public static class VehicleMissionSteps
         {
             index = steps.FindLastIndex(s => s.Kind == MissionStepKind.Transfer);
             if (index < 0 || steps[index].Body != home.Id) index = steps.Count;
+            // A low orbit mission's bare Land home takes its trip home back once it has a stop.
+            if (index == steps.Count && index > 0 && steps[^1].Kind == MissionStepKind.Land && steps[^1].Body == home.Id)
+                steps.Insert(--index, new(MissionStepKind.Transfer, home.Id));
         }
         AddVisit(steps, index, bodyId, arrival);
     }
