@@ -241,6 +241,12 @@ public class PlannerHandoffTests
             string.Join(", ", plan.Steps.Select(step => step.Kind + " " + step.Body)));
         Assert.Contains("THE VESSEL'S MISSION: MARS, ORBIT, RETURN", after);
         Assert.Contains("[CLOSE MISSION PLANNER]", after);
+
+        // The home body from its own orbit is the stock low orbit mission.
+        game.Frame(hover: "Earth");
+        game.Press("REPLACE MISSION");
+        Assert.Equal("LowOrbit: Orbit Earth, Stay Earth, Land Earth",
+            plan.Destination + ": " + string.Join(", ", plan.Steps.Select(step => step.Kind + " " + step.Body)));
     }
 
     [Fact]

@@ -8,7 +8,8 @@ internal enum RouteArrival { Orbit, Land, Flyby }
 /// <summary>A line's tone. The two versions of the panel name the same tones twice.</summary>
 internal enum MissionTone { Normal, Muted, Positive, Pending, Danger, Good = Positive, Bad = Danger, Warning = Pending, Error = Danger }
 
-internal enum MissionGoal { None, LowOrbit, Body, Star, WayHome }
+/// <summary>A mission's destination; the way home from the home body is its stock low orbit mission.</summary>
+internal enum MissionGoal { None, LowOrbit, Body, Star, WayHome = LowOrbit }
 
 /// <summary>A probe core's state, worst last: the panel shows the worst of several cores.</summary>
 internal enum ProbeState { None, Powered, Rebooting, StormStandby, SwitchedOff, Unpowered, Failed }

@@ -19,6 +19,7 @@ internal static class PlannerHandoffRules
         // Editing a live epoch builds a successor for the ride (EditGuide), so the live plan
         // can be replaced: EditMissionPlanStep's same-family remap and the game's epoch-doubt
         // check handle old progress. A saved mission refuses edits by its own WillReplace.
+        // A plan the player edited stays theirs to change in the Mission Planner (EditedText).
         return !hasPlan || !edited;
     }
 
