@@ -28,8 +28,7 @@ internal static class RocketPropellant
         // With f = dry/wet, the share is (1 - f^(dv/DeltaV))/(1 - f). For example, wet 10 and
         // burned 5 give f = 0.5, and dv = DeltaV/2 gives 0.586. When f falls outside (0, 1) the
         // share is linear instead.
-        double massRatio = massFraction > 0 && massFraction < 1 ? (1d - Math.Pow(massFraction, dv / stage.DeltaV)) / (1d - massFraction) : dv / stage.DeltaV;
-        return massRatio;
+        return massFraction > 0 && massFraction < 1 ? (1d - Math.Pow(massFraction, dv / stage.DeltaV)) / (1d - massFraction) : dv / stage.DeltaV;
     }
 
     /// <summary>
@@ -37,22 +36,22 @@ internal static class RocketPropellant
     /// </summary>
     public static double Log10MassRatio(in StageMass stage, double extraDv)
     {
-        double mass0 = stage.WetMass - stage.BurnedMass;
+        double dryMass = stage.WetMass - stage.BurnedMass;
         // DeltaV / ln(wet/dry) is the exhaust velocity. Dividing the total velocity by it gives
         // the natural log of the mass ratio, and dividing by ln 10 converts that to base 10.
-        return mass0 > 0 && stage.BurnedMass > 0 && stage.DeltaV > 0
-            ? (stage.DeltaV + extraDv) / (stage.DeltaV / Math.Log(stage.WetMass / mass0)) / Math.Log(10)
+        return dryMass > 0 && stage.BurnedMass > 0 && stage.DeltaV > 0
+            ? (stage.DeltaV + extraDv) / (stage.DeltaV / Math.Log(stage.WetMass / dryMass)) / Math.Log(10)
             : double.PositiveInfinity;
     }
 
     /// <summary>The propellant mass the Tsiolkovsky equation spends on one velocity off the state its burn starts from.</summary>
     public static double ExtraPropellant(in StageMass stage, double extraDv)
     {
-        double mass0 = stage.WetMass - stage.BurnedMass;
+        double dryMass = stage.WetMass - stage.BurnedMass;
         // The dry mass times e^(total velocity/ve) is the wet mass needed, and the stage's WetMass
         // is taken from it. With extraDv 0 this gives zero.
-        return mass0 > 0 && stage.BurnedMass > 0 && stage.DeltaV > 0
-            ? mass0 * Math.Exp((stage.DeltaV + extraDv) / (stage.DeltaV / Math.Log(stage.WetMass / mass0))) - stage.WetMass
+        return dryMass > 0 && stage.BurnedMass > 0 && stage.DeltaV > 0
+            ? dryMass * Math.Exp((stage.DeltaV + extraDv) / (stage.DeltaV / Math.Log(stage.WetMass / dryMass))) - stage.WetMass
             : double.PositiveInfinity;
     }
 }

@@ -262,14 +262,14 @@ internal static class MissionSteps
     {
         // Scans from the row after the given one, so -1 finds the first Transfer and a Transfer
         // row finds the next one; the result is Count when none follows.
-        int last = row + 1;
+        int next = row + 1;
 
-        while (last < steps.Count && steps[last].Kind != MissionStepKind.Transfer)
+        while (next < steps.Count && steps[next].Kind != MissionStepKind.Transfer)
         {
-            last++;
+            next++;
         }
 
-        return last;
+        return next;
     }
 
     private static bool HasOpenArrival(IReadOnlyList<MissionStepView> steps, int from, int to)

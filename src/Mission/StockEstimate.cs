@@ -382,18 +382,18 @@ namespace DeltaVMap.Mission
             _analyzer.RecomputePlannerIfPending();
 
             SequencePlannerResult planner = _analyzer.Planner;
-            SequencePerformance[] s = planner.Sequences;
+            SequencePerformance[] performances = planner.Sequences;
             ReadOnlySpan<Sequence> sequences = tree.SequenceList.Sequences;
             // Performance and tree sequences are paired by index, and any surplus on either side
             // is dropped.
-            int count = Math.Min(s.Length, sequences.Length);
-            float[] p = planner.Pressures;
-            int width = p.Length;
+            int count = Math.Min(performances.Length, sequences.Length);
+            float[] pressures = planner.Pressures;
+            int width = pressures.Length;
             // The pressure buffer is reallocated only when the width changes, but it is
             // overwritten on every call.
             if (_ratingPressures.Length != width)
                 _ratingPressures = new float[width];
-            p.CopyTo(_ratingPressures, 0);
+            pressures.CopyTo(_ratingPressures, 0);
 
             if (_stages.Length < count)
                 _stages = new VehicleMissionStage[count];
@@ -403,7 +403,7 @@ namespace DeltaVMap.Mission
             SequencePressureRating[] ratings = planner.Ratings;
             for (int i = 0; i < count; i++)
             {
-                ref SequencePerformance perf = ref s[i];
+                ref SequencePerformance perf = ref performances[i];
                 _stages[i] = new VehicleMissionStage(
                     sequences[i].Number,
                     perf.DeltaV,
