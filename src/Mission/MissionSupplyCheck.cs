@@ -77,8 +77,8 @@ internal static class MissionSupplyCheck
         {
             _verdict = null;
             // With no vehicle, the message names the editor craft instead.
-            LogHelper.WarnOnce("mission-supplies", (s: host.Vehicle?.Id ?? "the editor craft", ex),
-                static s => $"[DvMap] Mission supply check of '{s.s}' failed: {s.ex}");
+            LogHelper.WarnOnce("mission-supplies", (craft: host.Vehicle?.Id ?? "the editor craft", ex),
+                static s => $"[DvMap] Mission supply check of '{s.craft}' failed: {s.ex}");
             return null;
         }
     }

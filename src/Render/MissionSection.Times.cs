@@ -310,18 +310,18 @@ internal sealed partial class MissionSection
             && ProbePower.Read(vehicle) is { State: not ProbeState.None } power)
         {
             // The whole mission time, when it is planned.
-            double? charge = _times.Status == MissionTimesStatus.Planned ? _times.TotalSeconds : null;
+            double? missionSeconds = _times.Status == MissionTimesStatus.Planned ? _times.TotalSeconds : null;
             // With no planned mission time long.MaxValue stands for it in the key, so a plan
             // appearing or going rebuilds the line.
             // The remaining time enters through Format.DurationKey, so rebuilds follow that key rather
             // than the raw seconds.
             var key = new FooterKey(FooterKind.Probe, (byte) power.State, (byte) power.Drain,
-                Format.DurationKey(power.RemainingSeconds), charge is { } set ? Format.DurationKey(set) : long.MaxValue,
+                Format.DurationKey(power.RemainingSeconds), missionSeconds is { } set ? Format.DurationKey(set) : long.MaxValue,
                 0, 0);
             // The text is rebuilt only when the key changes.
             if (_footerKey != key)
             {
-                var lines = MissionText.ProbeLine(power, charge);
+                var lines = MissionText.ProbeLine(power, missionSeconds);
                 _footerText = lines.Text;
                 _footerTone = lines.Tone;
                 SetFooter(FooterKind.Probe, key);

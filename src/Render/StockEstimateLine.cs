@@ -49,12 +49,12 @@ internal static class StockEstimateLine
     internal static void Draw(
         RouteSummary summary, RouteOptions options, InterstellarSection leg)
     {
-        StockEstimateFigure? fig = null;
+        StockEstimateFigure? figure = null;
         try
         {
             if (RouteOf(summary, options, leg) is { } route)
             {
-                fig = StockEstimate.Get(in route);
+                figure = StockEstimate.Get(in route);
             }
         }
         catch (Exception e)
@@ -65,7 +65,7 @@ internal static class StockEstimateLine
                 e => $"[DvMap] Mission Planner estimate line failed: {e}");
         }
 
-        if (fig is not { } f)
+        if (figure is not { } f)
         {
             LineCount = 0;
             return;
@@ -86,10 +86,10 @@ internal static class StockEstimateLine
         bool showShort = StockEstimateMath.ShowsShort(f.Short);
         if (showShort)
         {
-            long sk = (long)Math.Round(Math.Clamp(f.Short, -1e15, 1e15));
-            if (sk != _shortKey)
+            long shortKey = (long)Math.Round(Math.Clamp(f.Short, -1e15, 1e15));
+            if (shortKey != _shortKey)
             {
-                _shortKey  = sk;
+                _shortKey  = shortKey;
                 _shortText = StockEstimateMath.ShortLine(f.Short);
             }
         }
