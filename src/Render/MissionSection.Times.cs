@@ -63,7 +63,7 @@ internal sealed partial class MissionSection
     // Shown when the cruise is below the slowest one a mission plans.
     // Invariant format, so the decimal point stays a point on a comma locale.
     private static readonly string SlowCruiseText = FormattableString.Invariant(
-        $"MISSION TIME AT {0.001} C, THE SLOWEST CRUISE A STOCK MISSION PLANS");
+        $"MISSION TIME AT {MissionRoutes.MinCruiseSpeedC} C, THE SLOWEST CRUISE A STOCK MISSION PLANS");
 
     private double _staySeconds = SecondsPerDay;
 
@@ -384,7 +384,7 @@ internal sealed partial class MissionSection
 
         // A cruise below the floor cannot be a stock mission.
         // A NaN cruise compares false, so the note needs an interstellar leg with a cruise.
-        if (_interstellar && !_inTransit && _cruiseC < 0.001)
+        if (_interstellar && !_inTransit && _cruiseC < MissionRoutes.MinCruiseSpeedC)
         {
             ConsoleUi.StatusText(SlowCruiseText, StatusTone.Muted);
         }

@@ -201,8 +201,8 @@ internal sealed partial class MissionSection
         // tolerance is relative; at 0.5 c the difference may be up to 0.0000005.
         // Both clamped to the range a mission plans, then compared to a
         // relative tolerance.
-        double route = Math.Clamp(_cruiseC, 0.001, 0.8999999999999999);
-        double missionCruise = Math.Clamp(snapshot.CruiseSpeedC, 0.001, 0.8999999999999999);
+        double route = Math.Clamp(_cruiseC, MissionRoutes.MinCruiseSpeedC, MissionRoutes.MaxCruiseSpeedC);
+        double missionCruise = Math.Clamp(snapshot.CruiseSpeedC, MissionRoutes.MinCruiseSpeedC, MissionRoutes.MaxCruiseSpeedC);
         // The tolerance scales with the mission's speed: at 0.5 c two cruises match within 5e-7 c.
         return Math.Abs(route - missionCruise) <= CruiseMatchTolerance * missionCruise;
     }
