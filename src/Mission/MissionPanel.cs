@@ -156,8 +156,8 @@ namespace DeltaVMap.Mission
                 PlannerHandoffRules.CanAddStop(hasPlan, hasContent),
                 fromHere,
                 host.InEditor,
-                startBody != null ? ((IObjectId)startBody).Id : null,
-                home != null ? ((IObjectId)home).Id : null);
+                startBody != null ? startBody.Id : null,
+                home != null ? home.Id : null);
         }
 
         /// <summary>

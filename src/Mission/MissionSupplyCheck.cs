@@ -222,7 +222,7 @@ internal static class MissionText
         if (verdict.ZoneCount > 1)
         {
             // Invariant culture keeps the zone number's digits the same in every locale.
-            line += $", ZONE {verdict.Zone.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+            line += $", ZONE {verdict.Zone.ToString(CultureInfo.InvariantCulture)}";
         }
         return (line, MissionTone.Bad);
     }

@@ -28,7 +28,7 @@ namespace DeltaVMap.Mission
                     return home != null && ReferenceEquals(target, RootOf(home)) ? "STOCK MISSIONS CANNOT TARGET THE HOME STAR" : null;
                 case Celestial celestial:
                     if (celestial.Orbit == null) return "STOCK MISSIONS CANNOT TARGET THIS BODY";
-                    if (celestial.Orbit.IsBound() == false) return "STOCK MISSIONS CANNOT TARGET A BODY ON AN OPEN ORBIT";
+                    if (!celestial.Orbit.IsBound()) return "STOCK MISSIONS CANNOT TARGET A BODY ON AN OPEN ORBIT";
                     return null;
                 default:
                     // Anything that is not a vehicle, star or celestial ends up here.

@@ -166,7 +166,7 @@ namespace DeltaVMap.Mission
                 // previous figure.
                 bool sameRoute = _key is CacheKey last
                     && last.Route == route
-                    && last.Tree == (object)tree
+                    && last.Tree == tree
                     && last.InEditor == key.InEditor;
                 if (sameRoute
                     && Stopwatch.GetElapsedTime(_computedAt, now).TotalSeconds
