@@ -1,13 +1,9 @@
 // Stand-in for the game (KSA): star systems, bodies, orbits and time, plainly from their input.
 namespace KSA;
 
-public interface IObjectId
+public interface IParentBody
 {
     string Id { get; }
-}
-
-public interface IParentBody : IObjectId
-{
     double MeanRadius { get; }
 }
 
@@ -26,7 +22,7 @@ public sealed class Orbit(double semiMajorAxis, double eccentricity = 0)
     public bool IsBound() => Eccentricity < 1 && SemiMajorAxis > 0;
 }
 
-public abstract class Astronomical : IObjectId
+public abstract class Astronomical
 {
     public string Id { get; init; } = "";
 }
