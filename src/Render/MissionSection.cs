@@ -70,14 +70,7 @@ internal sealed partial class MissionSection
         RouteArrival Arrival,
         bool LowOrbit,
         int StopNumber,
-        int StopCount)
-    {
-        public MissionRouteGoal Goal { get; init; } = Goal;
-        public RouteArrival Arrival { get; init; } = Arrival;
-        public bool LowOrbit { get; init; } = LowOrbit;
-        public int StopNumber { get; init; } = StopNumber;
-        public int StopCount { get; init; } = StopCount;
-    }
+        int StopCount);
 
     // The mission row and its note are cached and rebuilt only when their keys change.
     // The line above the readout, rebuilt only when its key changes.
