@@ -183,7 +183,7 @@ internal sealed partial class MissionSection
         // Dividing by the speed of light in metres per second gives a fraction of c; 29979245.8
         // m/s gives 0.1.
         _cruiseC = _interstellar && leg is not null
-            ? leg.CurrentCruiseSpeed / 299792458d
+            ? leg.CurrentCruiseSpeed / RoutePanel.LightSpeed
             : double.NaN;
 
         bool isHome = context.Goal?.WayHome == true;

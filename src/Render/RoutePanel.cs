@@ -14,7 +14,7 @@ namespace DeltaVMap.Render;
 
 internal sealed class RoutePanel
 {
-    private const double LightSpeed = 299792458d;
+    internal const double LightSpeed = 299792458d;
 
     // The stock plan's cruise speed, as a fraction of c, for a vessel with no mission.
     private const double DefaultCruiseC = 0.1;

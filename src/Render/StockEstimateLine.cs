@@ -154,7 +154,7 @@ internal static class StockEstimateLine
         // interstellar, there is no leg, or the speed is not finite.
         double cruise = interstellar && leg is not null
             && double.IsFinite(leg.CurrentCruiseSpeed)
-                ? Math.Round(leg.CurrentCruiseSpeed / 2.99792458e8 / CruiseKeyStep)
+                ? Math.Round(leg.CurrentCruiseSpeed / RoutePanel.LightSpeed / CruiseKeyStep)
                   * CruiseKeyStep
                 : double.NaN;
 
