@@ -1,7 +1,5 @@
 namespace DeltaVMap.Mission;
 
-using KSA;
-using Brutal.Numerics;
 using DeltaVMap.Ui;
 
 /// <summary>

@@ -1,7 +1,6 @@
 namespace DeltaVMap.Mission;
 
 using KSA;
-using Brutal.Numerics;
 using DeltaVMap.Ui;
 
 /// <summary>
