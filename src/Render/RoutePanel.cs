@@ -14,6 +14,7 @@ namespace DeltaVMap.Render;
 
 internal sealed class RoutePanel
 {
+    // The speed of light in m/s: a cruise speed over it is a fraction of c.
     internal const double LightSpeed = 299792458d;
 
     // The stock plan's cruise speed, as a fraction of c, for a vessel with no mission.
